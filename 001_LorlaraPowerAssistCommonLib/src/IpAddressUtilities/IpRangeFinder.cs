@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Net;
+
+namespace Lorlara.PowerAssist.CommonLib.IpAddressUtilities
+{
+  public static class IpRangeFinder
+  {
+    /// <summary>
+    /// Yields every address from startIp to endIp inclusive, in dotted form. If start is greater
+    /// than end, nothing is yielded. Both addresses are expected to be IPv4.
+    /// </summary>
+    public static IEnumerable<string> GetIpRange(IPAddress startIp, IPAddress endIp)
+    {
+      uint start = IpToUint(startIp.GetAddressBytes());
+      uint end = IpToUint(endIp.GetAddressBytes());
+      while (start <= end)
+      {
+        yield return new IPAddress(Convert.ToInt64(ReverseBytesArray(start))).ToString();
+        start++;
+      }
+    }
+
+    private static uint ReverseBytesArray(uint ip)
+    {
+      byte[] bytes = BitConverter.GetBytes(ip);
+      return (uint)BitConverter.ToInt32(bytes.Reverse().ToArray(), 0);
+    }
+
+    private static uint IpToUint(byte[] ipBytes)
+    {
+      ByteConverter bitConverter = new ByteConverter();
+      uint ipUint = 0;
+      int shift = 24;
+      foreach (byte b in ipBytes)
+      {
+        if (ipUint == 0)
+        {
+          ipUint = (uint)bitConverter.ConvertTo(b, typeof(uint)) << shift;
+          shift -= 8;
+          continue;
+        }
+
+        if (shift >= 8)
+        {
+          ipUint = ipUint + ((uint)bitConverter.ConvertTo(b, typeof(uint)) << shift);
+        }
+        else
+        {
+          ipUint += (uint)bitConverter.ConvertTo(b, typeof(uint));
+        }
+        shift -= 8;
+      }
+      return ipUint;
+    }
+  }
+}

@@ -1,0 +1,8 @@
+namespace Lorlara.PowerAssist.Configuration.Data;
+
+public enum SmtpConnectionType
+{
+    None,
+    SSL,
+    TLS
+}

@@ -1,0 +1,21 @@
+namespace Lorlara.PowerAssist.Contracts.Data.MessageNotifications
+{
+    public class MessageNotification
+    {
+        /// <summary>
+        /// Severity of a notification, kept separate from its kind so the same kind can be shown at
+        /// different urgencies.
+        /// </summary>
+        public enum NotificationLevel
+        {
+            Information,
+            Warning,
+            Critical
+        }
+
+        public MessageNotificationType MessageNotificationType { get; set; }
+        public NotificationLevel Level { get; set; }
+        public string Title { get; set; }
+        public string Message { get; set; }
+    }
+}

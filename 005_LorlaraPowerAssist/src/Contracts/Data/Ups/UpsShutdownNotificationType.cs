@@ -1,0 +1,8 @@
+namespace Lorlara.PowerAssist.Contracts.Data.Ups;
+
+public enum UpsShutdownNotificationType
+{
+    Monitoring,
+    Scheduled,
+    NoHeartbeat
+}

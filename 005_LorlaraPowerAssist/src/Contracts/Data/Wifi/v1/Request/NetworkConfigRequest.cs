@@ -1,0 +1,13 @@
+namespace Lorlara.PowerAssist.Contracts.Data.Wifi.v1.Request
+{
+    using System.CodeDom.Compiler;
+
+    using System.Text.Json.Serialization;
+
+    [GeneratedCode("app.quicktype.io", "1.0")]
+    public class NetworkConfigRequest
+    {
+        [JsonPropertyName("networkcfg")]
+        public Networkcfg Networkcfg { get; set; }
+    }
+}
