@@ -48,8 +48,8 @@ namespace Lorlara.PowerAssist.EmailService
                 // port 465 and STARTTLS when the server offers it on other ports. Any other
                 // connection type sends in the clear.
                 client.Connect( serverConfiguration.SmtpServer, serverConfiguration.Port,
-                           serverConfiguration.SmtpConnectionType == SmtpConnectionType.Ssl ||
-                           serverConfiguration.SmtpConnectionType == SmtpConnectionType.Tls
+                           serverConfiguration.SmtpConnectionType == SmtpConnectionType.SSL ||
+                           serverConfiguration.SmtpConnectionType == SmtpConnectionType.TLS
                                ? MailKit.Security.SecureSocketOptions.Auto
                                : MailKit.Security.SecureSocketOptions.None );
 

@@ -27,7 +27,7 @@ namespace Lorlara.PowerAssist.CommonLib.Extensions
       return high * 2 + low;
     }
 
-    public static ulong BitArrayToU64(BitArray ba)
+    public static ulong BitArrayToU64(this BitArray ba)
     {
       // Bits past index 63 are ignored, and bit i of the array becomes bit i of the result.
       int num = System.Math.Min(64, ba.Count);

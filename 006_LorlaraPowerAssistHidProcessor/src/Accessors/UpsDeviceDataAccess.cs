@@ -2,7 +2,7 @@ using HidSharp;
 using HidSharp.Reports;
 using Lorlara.PowerAssist.HidProcessor.Data;
 using Lorlara.PowerAssist.HidProcessor.Helpers;
-using Lorlara.PowerAssist.Interfaces.Interfaces;
+using Lorlara.PowerAssist.Contracts.Interfaces;
 using System.Runtime.InteropServices;
 
 namespace Lorlara.PowerAssist.HidProcessor.Accessors

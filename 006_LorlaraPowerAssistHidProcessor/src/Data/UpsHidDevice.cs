@@ -1,6 +1,6 @@
 using HidSharp;
 using Lorlara.PowerAssist.HidProcessor.Helpers;
-using Lorlara.PowerAssist.Interfaces.Interfaces;
+using Lorlara.PowerAssist.Contracts.Interfaces;
 
 namespace Lorlara.PowerAssist.HidProcessor.Data
 {

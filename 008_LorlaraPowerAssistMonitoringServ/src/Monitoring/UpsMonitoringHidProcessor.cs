@@ -4,7 +4,7 @@ using Lorlara.PowerAssist.Configuration.Localization;
 using Lorlara.PowerAssist.EmailService;
 using Lorlara.PowerAssist.HidProcessor.Accessors;
 using Lorlara.PowerAssist.HidProcessor.Data;
-using Lorlara.PowerAssist.Interfaces.Interfaces;
+using Lorlara.PowerAssist.Contracts.Interfaces;
 using Lorlara.PowerAssist.MonitoringService.ClientNotification;
 using Lorlara.PowerAssist.MonitoringService.EventServer;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;

@@ -127,7 +127,9 @@ namespace Lorlara.PowerAssist.Contracts.Data
             Standby = 7,
             Others = 8,
             Unknown = 9,
-            EcoBypass = 10
+            EcoBypass = 10,
+            DoubleConversion = 11,
+            LoadSegment = 12
         }
     }
 }

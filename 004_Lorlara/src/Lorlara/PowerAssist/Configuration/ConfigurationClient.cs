@@ -1,5 +1,4 @@
 using Lorlara.PowerAssist.Configuration.Data;
-using Lorlara.PowerAssist.Configuration.Validation;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -138,11 +137,11 @@ namespace Lorlara.PowerAssist.Configuration
             if (!rawConfigFileText.Contains("<ConnectionType>"))
             {
                 modified = true;
-                newConfigFormat.ServerConnection.ConnectionType = ServerConnectionTypes.Usb;
+                newConfigFormat.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb;
                 if (rawConfigFileText.Contains("<GetDataFromMasterPowerAssist>true"))
-                    newConfigFormat.ServerConnection.ConnectionType = ServerConnectionTypes.MasterPowerAssist;
+                    newConfigFormat.ServerConnection.ConnectionType = ServerConnectionTypes.FromServer;
                 if (rawConfigFileText.Contains("<GetDataFromSnmp>true"))
-                    newConfigFormat.ServerConnection.ConnectionType = ServerConnectionTypes.SnmpDirect;
+                    newConfigFormat.ServerConnection.ConnectionType = ServerConnectionTypes.FromSnmp;
 
             }
             XElement configElement = XElement.Parse(rawConfigFileText);
@@ -205,13 +204,13 @@ namespace Lorlara.PowerAssist.Configuration
             return modified;
         }
 
-        const string PublicCommunityStringDefaultValue = "Sp126BdH6hn4sbb3V+y7rbMKE7XNPSivF1AWxRfy/NUyWpYCKmRHQ6MXENgCnQwjrSKotZzkpDR/YMT8h1n9CtBXFHPquUHr4jJAZVy6tpACGufOTdbStLurAa+oJGD5aeVa9xR+bueWfmeSJoSJsR3xpwJXHiJVRhMTBKbED5trEL0tY9mtEwWt5kqZvtkr/lgPfH+bFOG2nM5zQ4MK5Svuuwy/BBb4Qk3OhO0sYDfEbyTk44ks0hWIGi4fBnUQjSJkesaeg2gwnwOWu0SAxvN+jdRGeertowudGTrHLJBp9IMwsgh0+Tt4Blbky6JNTqh6epP/Pcj09sr9O9ywKQ==";
+        const string PublicCommunityStringDefaultValue = "AIsY1KXGOJ+yAyB/KxxtIfo1N6ICSwkxm4m8v62LLUS6NI73Ac2kbhfTOBKOB/rJDSQk9eX3mj8wpDPk1ur5y02jUIYCIyKRWNVNoSEQbILuqGSPzAoSwajcKd4ptTLrkVdPOVQ5YgZjc6BMQi3ot5Bl94ba3l/nyLlUQ1kSNlwYq0jmPv+oALCtVLfDIBeaSUo8vlK0ta+N6/Pfmn2Oljk9nB55nRQpObyiyP5qqlYWYgjZeTc1q2dUBKlcMhvukFJ4+dqmQiRaYrMwVoYysZs/3NXbLi6Kcff+w52+RlQnxOp2vWgpy9KGsUHUljuHSgWtZR4gfoWbyrCLi82xxQ==";
         private static void EstablishDefaultSnmpConfigItems(ConfigurationData config)
         {
             config.ServerConnection.SnmpConnection.SnmpUpses = new List<SnmpUpsConfigItem>
             {
-                    new SnmpUpsConfigItem() { Port = 161, SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2c, V1V2Connection = new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = PublicCommunityStringDefaultValue } },
-                    new SnmpUpsConfigItem() { Port = 161, SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2c, V1V2Connection = new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = PublicCommunityStringDefaultValue } },
+                    new SnmpUpsConfigItem() { Port = 161, SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2, V1V2Connection = new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = PublicCommunityStringDefaultValue } },
+                    new SnmpUpsConfigItem() { Port = 161, SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2, V1V2Connection = new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = PublicCommunityStringDefaultValue } },
             };
         }
         private static (bool exists, string value) GetElementValue(string elementName, XElement parentElement)
@@ -464,24 +463,24 @@ namespace Lorlara.PowerAssist.Configuration
                     if (!string.IsNullOrWhiteSpace(cmdOptions?.Server))
                     {
                         _configuration.ServerConnection.ClientConnection.RemoteServerHostName = cmdOptions.Server;
-                        _configuration.ServerConnection.ConnectionType = ServerConnectionTypes.MasterPowerAssist;
+                        _configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromServer;
                     }
                     else if (!string.IsNullOrWhiteSpace(cmdOptions?.Wireless1) || !string.IsNullOrWhiteSpace(cmdOptions?.Wireless2))
                     {
                         _configuration.ServerConnection.WirelessConnection.HostNames = new List<string> { cmdOptions?.Wireless1, cmdOptions?.Wireless2 };
-                        _configuration.ServerConnection.ConnectionType = ServerConnectionTypes.Wireless;
+                        _configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromWireless;
 
                     }
                     else
                     {
-                        _configuration.ServerConnection.ConnectionType = ServerConnectionTypes.SnmpDirect;
+                        _configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromSnmp;
 
                         _configuration.ServerConnection.SnmpConnection.SnmpUpses = new List<SnmpUpsConfigItem>
                         {
-                            new SnmpUpsConfigItem() { SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2c, HostName = cmdOptions?.Net1, V1V2Connection= new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = UpsRsa.Encrypt(cmdOptions.Community1) }, Port = cmdOptions.Port1 },
+                            new SnmpUpsConfigItem() { SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2, HostName = cmdOptions?.Net1, V1V2Connection= new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = UpsRsa.Encrypt(cmdOptions.Community1) }, Port = cmdOptions.Port1 },
                         };
                         if (!string.IsNullOrWhiteSpace(cmdOptions.Net2))
-                            _configuration.ServerConnection.SnmpConnection.SnmpUpses.Add(new SnmpUpsConfigItem() { SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2c, HostName = cmdOptions.Net2, V1V2Connection = new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = UpsRsa.Encrypt(cmdOptions.Community2) }, Port = cmdOptions.Port2 });
+                            _configuration.ServerConnection.SnmpConnection.SnmpUpses.Add(new SnmpUpsConfigItem() { SnmpVersion = SnmpUpsConfigItem.SnmpVersionTypes.V1V2, HostName = cmdOptions.Net2, V1V2Connection = new SnmpV1V2ConnectionConfigItem() { PublicCommunityString = UpsRsa.Encrypt(cmdOptions.Community2) }, Port = cmdOptions.Port2 });
                     }
                     Save();
                     File.Delete(_commandLineOptionsFilePath);

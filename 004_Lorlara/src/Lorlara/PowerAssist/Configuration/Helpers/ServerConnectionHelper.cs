@@ -7,13 +7,12 @@ namespace Lorlara.PowerAssist.Configuration.Helpers
     public static class ServerConnectionHelper
     {
         /// <summary>
-        /// A null config or an unset ConnectionType both fall back to Ip, so callers never get a
-        /// null type.
+        /// A null config falls back to FromUnknown.
         /// </summary>
         public static ServerConnectionTypes GetServerConnectionType(ServerConnectionConfigItem? serverConnectionConfig)
         {
-            if (serverConnectionConfig == null) return ServerConnectionTypes.Ip;
-            return serverConnectionConfig.ConnectionType ?? ServerConnectionTypes.Ip;
+            if (serverConnectionConfig == null) return ServerConnectionTypes.FromUnknown;
+            return serverConnectionConfig.ConnectionType;
         }
     }
 }

@@ -21,11 +21,11 @@ namespace Lorlara.PowerAssist.Configuration.Validators
                 .WithMessage(LocalizerHelper.GetLocalizedStringNumberedParms("Service.Shutdown.Shutdown after X Minutes must be between {0} mins and {1} mins, inclusive", 1, 120));
             RuleFor(s => s.BatteryCapacityPercent)
                 .InclusiveBetween(2, 99)
-                .When(s => s.ShutdownType == ShutdownType.BatteryCapacityPercent)
+                .When(s => s.ShutdownType == ShutdownType.BatteryCapacity)
                 .WithMessage(LocalizerHelper.GetLocalizedStringNumberedParms("Service.Shutdown.Battery Capacity Percent must be between {0}% and {1}%, inclusive", 2, 99));
             RuleFor(s => s.BatteryTimeRemainingMinutes)
                 .InclusiveBetween(2, 120)
-                .When(s => s.ShutdownType == ShutdownType.BatteryTimeRemainingMinutes)
+                .When(s => s.ShutdownType == ShutdownType.BatteryTimeRemaining)
                 .WithMessage(LocalizerHelper.GetLocalizedStringNumberedParms("Service.Shutdown.Battery Time Remaining must be between {0} mins and {1} mins, inclusive", 2, 120));
             // The message is resolved once, under the culture current when the validator is built,
             // not when validation runs.

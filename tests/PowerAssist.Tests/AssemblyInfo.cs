@@ -1,0 +1,2 @@
+// The configuration folder is fixed, so tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
