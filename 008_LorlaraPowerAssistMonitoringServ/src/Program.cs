@@ -25,6 +25,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using ILogger = Serilog.ILogger;
+using LoggerFactory = Lorlara.PowerAssist.UpsLogging.LoggerFactory;
 using Lorlara.PowerAssist.MonitoringService.Certificates;
 
 namespace Lorlara.PowerAssist.MonitoringService

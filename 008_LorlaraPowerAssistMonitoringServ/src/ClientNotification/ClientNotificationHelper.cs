@@ -4,10 +4,10 @@ using System.Threading.Tasks;
 using Lorlara.PowerAssist.Configuration.Data;
 using Lorlara.PowerAssist.Configuration.Localization;
 using Lorlara.PowerAssist.Contracts.Data;
+using Lorlara.PowerAssist.Contracts.Data.MessageNotifications;
 using Lorlara.PowerAssist.MonitoringService.EventServer;
 using Lorlara.PowerAssist.MonitoringService.Monitoring;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
-using Ups.MonitoringClient.Eventing.Events;
 using Ups.MonitoringClient.Eventing.Events.Events;
 
 // ReSharper disable InconsistentNaming
@@ -73,11 +73,11 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                     await NotifyUnableToConnectToMasterServerAsync(currentDeviceInfo, upsDataCollection, configurationData);
                     break;
 
-                case MessageNotificationType.NoHeartbeatDetectedFromMasterServer:
+                case MessageNotificationType.NoHeartbeatDetectedFromMaster:
                     await NotifyNoHeartbeatDetectedFromMasterServerAsync(currentDeviceInfo, upsDataCollection, configurationData);
                     break;
 
-                case MessageNotificationType.ShutdownScheduled:
+                case MessageNotificationType.ScheduledShutdownTriggered:
                     await NotifyOfScheduledShutdownAsync(currentDeviceInfo, upsDataCollection, configurationData);
                     break;
 
@@ -122,7 +122,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                                                           Level = MessageNotification.NotificationLevel.Information,
                                                           Message = LocalizerHelper.GetLocalizedString("Resources.Notification.ShutDownTimeNotify.Message")
                                                                                    .Replace("{minutes}", differenceMinutes.ToString("N0")),
-                                                          MessageNotificationType = MessageNotificationType.ShutdownTimer,
+                                                          MessageNotificationType = MessageNotificationType.Monitoring,
                                                           Title = LocalizerHelper.GetLocalizedString("Resources.Notification.ShutDownTimeNotify.Title")
                                                       };
 
@@ -135,7 +135,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                                                       {
                                                           Level = MessageNotification.NotificationLevel.Information,
                                                           Message = LocalizerHelper.GetLocalizedString("Resources.Notification.ShutDownScheduledNotify.Message"),
-                                                          MessageNotificationType = MessageNotificationType.ShutdownScheduled,
+                                                          MessageNotificationType = MessageNotificationType.ScheduledShutdownTriggered,
                                                           Title = LocalizerHelper.GetLocalizedString("Resources.Notification.ShutDownScheduledNotify.Title")
                                                       };
             await EventServerBackgroundTask.PublishAsync(messageNotification);
@@ -149,9 +149,9 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
             // as more serious than the warning-level UPS connection notices.
             MessageNotification messageNotification = new MessageNotification
                                                       {
-                                                          Level = MessageNotification.NotificationLevel.Error,
+                                                          Level = MessageNotification.NotificationLevel.Critical,
                                                           Message = LocalizerHelper.GetLocalizedString("Resources.Notification.ShutDownNoHeartbeatNotify.Message"),
-                                                          MessageNotificationType = MessageNotificationType.NoHeartbeatDetectedFromMasterServer,
+                                                          MessageNotificationType = MessageNotificationType.NoHeartbeatDetectedFromMaster,
                                                           Title = LocalizerHelper.GetLocalizedString("Resources.Notification.ShutDownNoHeartbeatNotify.Title")
                                                       };
 
@@ -165,7 +165,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
             // Also error level, matching the missing-heartbeat notice.
             MessageNotification messageNotification = new MessageNotification
                                                       {
-                                                          Level = MessageNotification.NotificationLevel.Error,
+                                                          Level = MessageNotification.NotificationLevel.Critical,
                                                           Message = LocalizerHelper.GetLocalizedString("Resources.Notification.UnableToConnectToMaster.Message"),
                                                           MessageNotificationType = MessageNotificationType.UnableToConnectToMasterServer,
                                                           Title = LocalizerHelper.GetLocalizedString("Resources.Notification.UnableToConnectToMaster.Title")
@@ -381,7 +381,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
 
             // A countdown is only meaningful when shutdown is driven by remaining runtime; for
             // other shutdown types no summary is sent at all.
-            if (configuration.Shutdown.ShutdownType != ShutdownType.RuntimeExceeded)
+            if (configuration.Shutdown.ShutdownType != ShutdownType.BatteryTimeRemaining)
             {
                 return;
             }

@@ -35,14 +35,14 @@ using Lorlara.PowerAssist.MonitoringService.Monitoring;
 using Serilog;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Ups.MonitoringClient;
-using Ups.MonitoringClient.Eventing.Events;
 using Ups.MonitoringClient.Monitoring;
 using Ups.Ssdp;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
 using Event = Lorlara.PowerAssist.DataManagement.Database.Entities.Event;
+using DataLogItem = Lorlara.PowerAssist.Contracts.Data.Logs.DataLogItem;
+using EventLogItem = Lorlara.PowerAssist.Contracts.Data.Logs.EventLogItem;
 
 namespace Lorlara.PowerAssist.MonitoringService.Controllers
 {
@@ -104,16 +104,16 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
 
             switch (ConfigClient.Configuration.ServerConnection.ConnectionType)
             {
-                case ServerConnectionTypes.Snmp:
+                case ServerConnectionTypes.FromSnmp:
                     multipleUpses = ConfigClient.Configuration.ServerConnection.SnmpConnection.SnmpUpses.Count(u => !string.IsNullOrWhiteSpace(u.HostName)) > 1;
                     break;
-                case ServerConnectionTypes.WirelessClient:
+                case ServerConnectionTypes.FromWireless:
                     multipleUpses = ConfigClient.Configuration.ServerConnection.WirelessConnection.HostNames.Count(u => !string.IsNullOrWhiteSpace(u)) > 1;
                     break;
-                case ServerConnectionTypes.RemoteClient:
+                case ServerConnectionTypes.FromServer:
                     multipleUpses = DoesRemoteServerHaveMultipleUpses();
                     break;
-                case ServerConnectionTypes.UsbClient:
+                case ServerConnectionTypes.FromUsb:
                     multipleUpses = UpsData.UpsMonitoringContexts.Select(c => c.CurrentDeviceInformation).Count() > 1;
                     break;
                 default:
@@ -326,7 +326,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
                 if (!deviceList.Any())
                 {
                     // ReSharper disable once MethodHasAsyncOverload
-                    ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.NoDevicesDiscoveredFromDiscoveryRequest).Wait();
+                    ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.NoSnmpUpsDiscovered, null, null, configClient.Configuration).Wait();
                     return new List<UpsSnmpDiscoveredItem>();
                 }
 
@@ -461,18 +461,18 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
         public ActionResult<FileAccessValidationTypes> ValidateFile(string filePathToValidate)
         {
             if (string.IsNullOrEmpty(filePathToValidate))
-                return FileAccessValidationTypes.NoFileProvided;
+                return FileAccessValidationTypes.FileRequired;
 
-            if (!System.IO.File.Exists(filePathToValidate)) return FileAccessValidationTypes.PathInvalid;
+            if (!System.IO.File.Exists(filePathToValidate)) return FileAccessValidationTypes.FileNotFound;
 
             try
             {
                 using var stream = new FileStream(filePathToValidate, FileMode.Open);
-                return stream.CanRead ? FileAccessValidationTypes.Valid : FileAccessValidationTypes.AccessDenied;
+                return stream.CanRead ? FileAccessValidationTypes.FileOk : FileAccessValidationTypes.FileCannotBeRead;
             }
             catch
             {
-                return FileAccessValidationTypes.AccessDenied;
+                return FileAccessValidationTypes.FileCannotBeRead;
             }
         }
 

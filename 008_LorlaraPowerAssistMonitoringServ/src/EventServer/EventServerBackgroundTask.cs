@@ -74,7 +74,7 @@ public class EventServerBackgroundTask : BackgroundService
 
 	private async Task StartMqttServer()
 	{
-		var mqttFactory = new MqttFactory(_logger);
+		var mqttFactory = new MqttServerFactory(_logger);
 
 		// Listens on the default endpoint at the eventing port from configuration.
 		var mqttServerOptions = new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(_configurationClient.Configuration.ServerConnection.MonitoringServiceEventingEpaPort).Build();
@@ -115,6 +115,12 @@ public class EventServerBackgroundTask : BackgroundService
 			_mqttServer.Dispose();
 			await StartMqttServer();
 		}
+	}
+
+	public override async Task StopAsync(CancellationToken cancellationToken)
+	{
+		ServiceSpecificShutdownAction();
+		await base.StopAsync(cancellationToken);
 	}
 
 	private void ServiceSpecificShutdownAction()

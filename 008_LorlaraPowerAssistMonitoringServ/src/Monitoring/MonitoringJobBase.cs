@@ -26,9 +26,9 @@ using Lorlara.PowerAssist.MonitoringService.Extensions;
 using Lorlara.PowerAssist.MonitoringService.EventServer;
 using Lorlara.PowerAssist.UpsLogging;
 using Lorlara.PowerAssist.UpsLogging.Data;
+using LoggerFactory = Lorlara.PowerAssist.UpsLogging.LoggerFactory;
 using Quartz;
 using Serilog;
-using Ups.MonitoringClient.Eventing.Events;
 using Ups.MonitoringClient.Eventing.Events.Events;
 using Ups.MonitoringClient.Monitoring;
 using Log = Serilog.Log;
@@ -134,7 +134,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 				case UpsStatus.OutputSourceTypes.Battery:
 					outputSource = LocalizerHelper.GetLocalizedString("Service.Battery");
 					break;
-				case UpsStatus.OutputSourceTypes.ByPass:
+				case UpsStatus.OutputSourceTypes.Bypass:
 					outputSource = LocalizerHelper.GetLocalizedString("Service.By Pass");
 					break;
 				case UpsStatus.OutputSourceTypes.Reducing:
@@ -352,10 +352,10 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 			{
 				switch (configuration.Shutdown.ShutdownType)
 				{
-					case ShutdownType.AfterTimePeriod:
+					case ShutdownType.AfterXMinutes:
 						sb.Append($"{LocalizerHelper.GetLocalizedStringNumberedParms("Service.The computer {0} will be shutdown in {1} minutes", ComputerName, configuration.Shutdown.AfterXMinutes)}");
 						break;
-					case ShutdownType.RemainingTime:
+					case ShutdownType.BatteryTimeRemaining:
 						// This is the largest margin, in minutes, between the reported run time
 						// and the configured threshold, taken over devices on battery that report
 						// a run time. For example, 1800 s gives 30 minutes, and 30 − 10 = 20. If
@@ -374,7 +374,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 							? LocalizerHelper.GetLocalizedStringNumberedParms("Service.The computer {0} will be shutdown when the UPS battery reaches {1}%", ComputerName, configuration.Shutdown.BatteryCapacityPercent) ?? ""
 							: LocalizerHelper.GetLocalizedStringNumberedParms("Service.The computer {0} will be shutdown when both of the UPS batteries reach {1}%", ComputerName, configuration.Shutdown.BatteryCapacityPercent) ?? "");
 						break;
-					case ShutdownType.Immediate:
+					case ShutdownType.Immediately:
 						break;
 					default:
 						throw new ArgumentOutOfRangeException();
@@ -469,7 +469,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 					case UpsStatus.OutputSourceTypes.Battery:
 						outputSource = LocalizerHelper.GetLocalizedString("Service.Battery");
 						break;
-					case UpsStatus.OutputSourceTypes.ByPass:
+					case UpsStatus.OutputSourceTypes.Bypass:
 						outputSource = LocalizerHelper.GetLocalizedString("Service.By Pass");
 						break;
 					case UpsStatus.OutputSourceTypes.Reducing:
@@ -528,7 +528,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 						return;
 					}
 
-					ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.NormalBattery, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
+					ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.AcPowerRestored, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
 
 					s.TriggerShutDownMode = false;
 					s.AcPowerWasPresent = true;
@@ -558,7 +558,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 				if (s.AcPowerWasPresent)
 				{
 					s.AcPowerWasPresent = false;
-					ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.OnBattery, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
+					ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.OnBatteryPower, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
 
 					LogEvent(EventTypes.Warning, LocalizerHelper.GetLocalizedString("Service.No AC Detected - UPS on Battery Power"), configurationData, s.CurrentDeviceInformation, serviceProvider);
 					s.IncrementOnBatteryEmailTrigger(false);
@@ -587,7 +587,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
 				switch (configurationData.Shutdown.ShutdownType)
 				{
-					case ShutdownType.RemainingTime:
+					case ShutdownType.BatteryTimeRemaining:
 						// A device that reports no value throws here. Execute catches the
 						// exception and logs it, and the remaining devices in this pass are not
 						// evaluated.
@@ -599,7 +599,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 						if (s.LastRuntimeToEmptyInSeconds == -1 || s.CurrentDeviceInformation.Status.RunTimeToEmptyInSeconds <= s.LastRuntimeToEmptyInSeconds - 60)
 						{
 							s.LastRuntimeToEmptyInSeconds = s.CurrentDeviceInformation.Status.RunTimeToEmptyInSeconds.Value;
-							ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.RemainingCapacity, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
+							ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.RuntimeToEmptyInMinutesChanged, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
 							LogEvent(EventTypes.Informational, LocalizerHelper.GetLocalizedStringNumberedParms("Service.Runtime to empty is {0} minutes", s.CurrentDeviceInformation.Status.RunTimeToEmptyInSeconds / 60) ?? "", configurationData, s.CurrentDeviceInformation, serviceProvider);
 						}
 						// This is a strict comparison in seconds. With a 10-minute setting, 599 s
@@ -627,7 +627,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 						if (s.LastRemainingCapacityInPercent == -1 || s.CurrentDeviceInformation.Status.RemainingCapacityInPercent <= s.LastRemainingCapacityInPercent - 10)
 						{
 							s.LastRemainingCapacityInPercent = s.CurrentDeviceInformation.Status.RemainingCapacityInPercent.Value;
-							ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.RuntimeToEmpty, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
+							ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.PercentageToShutdownChanged, s.CurrentDeviceInformation, upsDataCollection, configurationData).Wait();
 							LogEvent(EventTypes.Warning, LocalizerHelper.GetLocalizedStringNumberedParms("Service.Battery Capacity Has Decreased To {0}%", s.CurrentDeviceInformation.Status.RemainingCapacityInPercent) ?? "", configurationData, s.CurrentDeviceInformation, serviceProvider);
 						}
 						// This is a strict comparison, so a capacity exactly equal to the
@@ -642,7 +642,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 							}
 						}
 						break;
-					case ShutdownType.AfterTimePeriod:
+					case ShutdownType.AfterXMinutes:
 						s.TriggerShutDownMode = true;
 						if (ShutdownConditionsHaveBeenMet(upsDataCollection, configurationData))
 						{
@@ -650,7 +650,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 							return;
 						}
 						break;
-					case ShutdownType.Immediate:
+					case ShutdownType.Immediately:
 						s.TriggerShutDownMode = true;
 						if (ShutdownConditionsHaveBeenMet(upsDataCollection, configurationData))
 						{
@@ -704,7 +704,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 			// deadline be set.
 			if (upsShutdownContext.DateTimeToShutdown == null)
 			{
-				upsShutdownContext.DateTimeToShutdown = DateTime.Now.Add(configurationData.Shutdown.ShutdownType == ShutdownType.AfterTimePeriod ? new TimeSpan(0, configurationData.Shutdown.AfterXMinutes, 0) : new TimeSpan(0, 0, 5));
+				upsShutdownContext.DateTimeToShutdown = DateTime.Now.Add(configurationData.Shutdown.ShutdownType == ShutdownType.AfterXMinutes ? new TimeSpan(0, configurationData.Shutdown.AfterXMinutes, 0) : new TimeSpan(0, 0, 5));
 				ClientNotificationHelper.NotifyClientOfShutdownAsync(upsShutdownContext.DateTimeToShutdown.Value, configurationData).Wait();
 
 				upsDeviceInfoList.ForEach(d =>
@@ -727,7 +727,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 				else
 				{
 					// shutdown sequence should be started
-					Messenger.Default.Send(configurationData.Shutdown.ShutdownType == ShutdownType.AfterTimePeriod
+					Messenger.Default.Send(configurationData.Shutdown.ShutdownType == ShutdownType.AfterXMinutes
 						? new UpsSystemShutdownMessage(false, (configurationData.Shutdown.AfterXMinutes * 60), configurationData.Shutdown.EnableScriptedShutdown, configurationData.Shutdown.ScriptedShutdownFilePath)
 						: new UpsSystemShutdownMessage(false, 0, configurationData.Shutdown.EnableScriptedShutdown, configurationData.Shutdown.ScriptedShutdownFilePath));
 				}
@@ -749,9 +749,9 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 			if (configurationData.Shutdown.MaintenanceModeActive) return true;
 			// Only the report-to-master connection type asks the remote server. Every other type
 			// counts as not in maintenance unless the local flag is set.
-			if (ServerConnectionHelper.GetServerConnectionType(configurationData.ServerConnection) != ServerConnectionTypes.MasterServerReportTo) return false;
+			if (ServerConnectionHelper.GetServerConnectionType(configurationData.ServerConnection) != ServerConnectionTypes.FromServer) return false;
 
-			using (var client = new MonitoringServerClient(configurationData.ServerConnection.ClientConnection.RemoteServerHostName, configurationData.ServerConnection.MonitoringServiceRestEpaPort, configurationData.ServerConnection.NetworkTimeoutSeconds))
+			using (var client = new MonitoringServerClient(configurationData.ServerConnection.ClientConnection.RemoteServerHostName, configurationData.ServerConnection.ClientConnection.RemoteServerPort, configurationData.ServerConnection.NetworkTimeoutSeconds))
 			{
 				// This blocks the job thread for the remote call. A response that did not succeed
 				// is treated as not in maintenance.

@@ -6,9 +6,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Ups.MonitoringClient.Eventing.Events.Events;
 using Ups.MonitoringClient.Monitoring;
-using MessageNotificationType = Ups.MonitoringClient.Eventing.Events.MessageNotificationType;
+using MessageNotificationType = Lorlara.PowerAssist.Contracts.Data.MessageNotificationType;
 using Lorlara.PowerAssist.UpsLogging;
 using Lorlara.PowerAssist.UpsLogging.Data;
+using LoggerFactory = Lorlara.PowerAssist.UpsLogging.LoggerFactory;
 using Lorlara.PowerAssist.MonitoringService.ClientNotification;
 using Lorlara.PowerAssist.Contracts.Data.Error;
 using Lorlara.PowerAssist.Contracts.Data;
@@ -76,7 +77,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     {
                         if (DelayNoConnectionNotification.Value.AddSeconds(configurationData.ServerConnection.ClientConnection.RemotePowerAssistOfflineNotifyDelayInSeconds) < DateTime.Now)
                         {
-                            ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.RemotePowerAssistConnectionStatus,
+                            ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.UnableToConnectToMasterServer,
                                 null, null, configurationData).Wait();
                             DelayNoConnectionNotification = DateTime.Now;
                         }
@@ -84,7 +85,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     else
                     {
                         DelayNoConnectionNotification = DateTime.Now;
-                        ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.RemotePowerAssistConnectionStatus,
+                        ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.UnableToConnectToMasterServer,
                             null, null, configurationData).Wait();
                     }
 
@@ -100,7 +101,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     upsDataCollection.Reset();
                     // Published after the reset so subscribers see the emptied collection together
                     // with the connection status.
-                    EventServerBackgroundTask.PublishAsync(new UpsConnectionStatusNotify(MessageNotificationType.RemotePowerAssistConnectionStatus)).Wait();
+                    EventServerBackgroundTask.PublishAsync(new UpsConnectionStatusNotify(MessageNotificationType.UnableToConnectToMasterServer)).Wait();
                 }
                 else
                 {
@@ -179,7 +180,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     {
                         SuccessfulConnectionToMasterServer = MasterServerConnectionEstablished
                     });
-                    EventServerBackgroundTask.PublishAsync(new UpsConnectionStatusNotify(MessageNotificationType.ClientServiceInformation)).Wait();
+                    EventServerBackgroundTask.PublishAsync(new UpsConnectionStatusNotify(MessageNotificationType.ConnectedToMasterServer)).Wait();
 
                     // Rebuilt only when devices were added or removed, so plain status updates do
                     // not recreate the log registration.

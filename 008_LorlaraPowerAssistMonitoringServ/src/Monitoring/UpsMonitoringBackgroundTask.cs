@@ -11,7 +11,7 @@ using Lorlara.PowerAssist.MonitoringService.MessageHub;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Processors;
 using Lorlara.PowerAssist.MonitoringService.SystemUtilities;
-using Ups.MonitoringClient.Eventing.Events;
+using Lorlara.PowerAssist.Contracts.Data;
 using Ups.MonitoringClient.Eventing.Events.Events;
 
 namespace Lorlara.PowerAssist.MonitoringService.Monitoring
@@ -53,14 +53,14 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
         {
             switch (ConfigurationClient.ServerConnectionType)
             {
-                case ServerConnectionTypes.ClientNotification:
+                case ServerConnectionTypes.FromServer:
                     return new UpsMonitoringCloneProcessor(ConfigurationClient, EmailService, ServiceProvider);
-                case ServerConnectionTypes.SnmpNotification:
+                case ServerConnectionTypes.FromSnmp:
                     return new UpsMonitoringSnmpProcessor(ConfigurationClient, EmailService, ServiceProvider);
-                case ServerConnectionTypes.WirelessNotification:
+                case ServerConnectionTypes.FromWireless:
                     return new UpsMonitoringWirelessProcessor(ConfigurationClient, EmailService, ServiceProvider);
-                case ServerConnectionTypes.PrimaryServer:
-                case ServerConnectionTypes.SecondaryServer:
+                case ServerConnectionTypes.FromUnknown:
+                case ServerConnectionTypes.FromUsb:
                     return new UpsMonitoringHidProcessor(ConfigurationClient, EmailService, ServiceProvider);
                 default:
                     throw new ArgumentException("Unknown Server Connection Type - Should not happen!");
@@ -92,19 +92,19 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                         // A HID processor is kept only when the new type is SecondaryServer. A
                         // switch to PrimaryServer therefore builds a fresh HID processor.
                         case UpsMonitoringHidProcessor:
-                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.SecondaryServer)
+                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.FromUsb)
                                 changeMonitoringProcessor = false;
                             break;
                         case UpsMonitoringSnmpProcessor:
-                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.SnmpNotification)
+                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.FromSnmp)
                                 changeMonitoringProcessor = false;
                             break;
                         case UpsMonitoringCloneProcessor:
-                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.ClientNotification)
+                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.FromServer)
                                 changeMonitoringProcessor = false;
                             break;
                         case UpsMonitoringWirelessProcessor:
-                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.WirelessNotification)
+                            if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.FromWireless)
                                 changeMonitoringProcessor = false;
                             break;
                         default:
@@ -143,7 +143,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                     UpsMonitoringProcessor.PrepareMonitoringJobs(UpsDataCollection);
                     // Clients get ConnectionStatus when no devices remain, and AllClear otherwise.
-                    ClientNotificationHelper.NotifyClientAsync(devicecCount == 0 ? MessageNotificationType.ConnectionStatus : MessageNotificationType.AllClear, null, null, ConfigurationClient.Configuration).Wait(stoppingToken);
+                    ClientNotificationHelper.NotifyClientAsync(devicecCount == 0 ? MessageNotificationType.UnableToConnectToUps : MessageNotificationType.UpsConnectionEstablished, null, null, ConfigurationClient.Configuration).Wait(stoppingToken);
 
                     ScheduledSystemShutdownProcessor.EstablishShutdownJobs(true);
 
@@ -153,7 +153,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                 Messenger.Default.Register<PowerAssistEventClientConnectionMessage>(this, (connectionMessage) =>
                 {
-                    if (connectionMessage.ConnectionType == ConnectionType.Connect)
+                    if (connectionMessage.ConnectionType == PowerAssistEventClientConnectionMessage.ConnectionTypes.Connected)
                         UpsMonitoringProcessor.PrepareMonitoringJobs(UpsDataCollection);
                 });
 

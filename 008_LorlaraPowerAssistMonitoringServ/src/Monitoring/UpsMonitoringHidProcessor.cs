@@ -13,7 +13,7 @@ using Lorlara.PowerAssist.UpsLogging;
 using Lorlara.PowerAssist.UpsLogging.Data;
 using Quartz;
 using System.Reflection;
-using Ups.MonitoringClient.Eventing.Events;
+using Lorlara.PowerAssist.Contracts.Data;
 using Ups.MonitoringClient.Eventing.Events.Events;
 using LoggerFactory = Lorlara.PowerAssist.UpsLogging.LoggerFactory;
 
@@ -108,16 +108,16 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                 {
                     // Both notifications are awaited synchronously so they finish before this
                     // method returns to the caller.
-                    ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.ConnectionStatus, null, null, ConfigurationClient.Configuration).Wait();
-                    EventServerBackgroundTask.PublishAsync(new UpsConnectionStatusNotify(MessageNotificationType.ConnectionStatus)).Wait();
+                    ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.UnableToConnectToUps, null, null, ConfigurationClient.Configuration).Wait();
+                    EventServerBackgroundTask.PublishAsync(new UpsConnectionStatusNotify(MessageNotificationType.UnableToConnectToUps)).Wait();
                     return;
                 }
 
-                LoggerFactory.CreateUpsLogger(removePreviousConfiguration: false, registerLogger: true, logRegistrationList: hidDeviceList.Select(d => new UpsLogRegistrationItem()
+                LoggerFactory.CreateUpsLogger(false, true, hidDeviceList.Select(d => new UpsLogRegistrationItem()
                 {
                     UpsUniqueIdentifier = d.UpsUniqueIdentifier,
                     UpsModel = d.Device.GetProductName()
-                }).ToList());
+                }).ToList(), false);
 
                 // Monitoring contexts are merged rather than replaced, so entries already in the
                 // collection are kept.

@@ -1,14 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Lorlara.PowerAssist.Configuration;
 using Lorlara.PowerAssist.Configuration.Data;
-using Lorlara.PowerAssist.Configuration.Logging;
 using Lorlara.PowerAssist.Contracts.Data;
 using Lorlara.PowerAssist.DataManagement.Database;
 using Lorlara.PowerAssist.DataManagement.Database.Entities;
 using Lorlara.PowerAssist.DataManagement.Database.Enums;
 using Lorlara.PowerAssist.EmailService;
-using Lorlara.PowerAssist.MonitoringService.Common.Helpers;
-using Lorlara.PowerAssist.MonitoringService.Common.Models;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
 using Quartz;
 using Serilog;

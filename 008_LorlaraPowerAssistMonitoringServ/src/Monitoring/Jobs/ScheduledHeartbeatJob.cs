@@ -6,13 +6,10 @@ using Lorlara.PowerAssist.Data.Configuration;
 using Lorlara.PowerAssist.DataManagement.Database.Enums;
 using Lorlara.PowerAssist.EmailService;
 using Lorlara.PowerAssist.MonitoringService.ClientNotification;
-using Lorlara.PowerAssist.MonitoringService.Common.Helpers;
-using Lorlara.PowerAssist.MonitoringService.Common.Models;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Processors;
 using Quartz;
 using Serilog;
-using Ups.MonitoringClient.Eventing.Events;
 using Ups.MonitoringClient.Monitoring;
 
 namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs
@@ -26,7 +23,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs
         {
             // Rechecked on each run because the configuration can change after the job was
             // scheduled.
-            if (configurationClient.ServerConnectionType != ServerConnectionTypes.Client)
+            if (configurationClient.ServerConnectionType != ServerConnectionTypes.FromServer)
             {
                 return;
             }
@@ -60,7 +57,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs
             // empty list and a null entry.
             if(deviceInfoList.Count > 0 && deviceInfoList[0] != null)
             {
-                ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.MasterAppOffline, deviceInfoList[0], upsDataCollection, 
+                ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.NoHeartbeatDetectedFromMaster, deviceInfoList[0], upsDataCollection, 
                     configurationClient.Configuration).Wait();
             }
 

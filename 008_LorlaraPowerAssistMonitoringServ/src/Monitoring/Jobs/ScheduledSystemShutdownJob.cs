@@ -6,12 +6,10 @@ using Lorlara.PowerAssist.Data.Configuration;
 using Lorlara.PowerAssist.DataManagement.Database.Enums;
 using Lorlara.PowerAssist.EmailService;
 using Lorlara.PowerAssist.MonitoringService.ClientNotification;
-using Lorlara.PowerAssist.MonitoringService.Common.Helpers;
 using Lorlara.PowerAssist.MonitoringService.MessageHub;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
 using Quartz;
 using Serilog;
-using Ups.MonitoringClient.Eventing.Events;
 using Ups.MonitoringClient.Monitoring;
 
 namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs
@@ -35,7 +33,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs
 
             if (deviceInfoList.Count > 0 && deviceInfoList[0] != null)
             {
-                ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.ScheduledShutdown, deviceInfoList[0], upsDataCollection,
+                ClientNotificationHelper.NotifyClientAsync(MessageNotificationType.ScheduledShutdownTriggered, deviceInfoList[0], upsDataCollection,
                     configurationClient.Configuration).Wait();
             }
 

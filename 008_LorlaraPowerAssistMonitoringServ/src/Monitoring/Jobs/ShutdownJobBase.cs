@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Lorlara.PowerAssist.Configuration;
 using Lorlara.PowerAssist.Configuration.Data;
 using Lorlara.PowerAssist.Configuration.Localization;
-using Lorlara.PowerAssist.Configuration.Logging;
 using Lorlara.PowerAssist.Contracts.Data;
 using Lorlara.PowerAssist.Data.Configuration;
 using Lorlara.PowerAssist.DataManagement.Database.Enums;

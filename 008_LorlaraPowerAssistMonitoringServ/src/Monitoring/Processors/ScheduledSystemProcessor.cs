@@ -1,12 +1,10 @@
 using Microsoft.AspNetCore.Http;
 using Lorlara.PowerAssist.Configuration;
 using Lorlara.PowerAssist.Configuration.Data;
-using Lorlara.PowerAssist.Configuration.Logging;
 using Lorlara.PowerAssist.Configuration.Localization;
 using Lorlara.PowerAssist.Contracts.Data;
 using Lorlara.PowerAssist.Data.Configuration;
 using Lorlara.PowerAssist.EmailService;
-using Lorlara.PowerAssist.MonitoringService.Common.Helpers;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs;
 using Quartz;
@@ -65,7 +63,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
 
                 // The job is skipped only when the machine is not a client and the offline option
                 // is off; ScheduledHeartbeatJob checks both conditions again on every run.
-                if(ConfigurationClient.ServerConnectionType != ServerConnectionTypes.Client &&
+                if(ConfigurationClient.ServerConnectionType != ServerConnectionTypes.FromServer &&
                     !ConfigurationClient.Configuration.ServerConnection.ClientConnection.ShutdownIfRemotePowerAssistIsOffline)
                 {
                     return;

@@ -1,6 +1,8 @@
+using Ups.MonitoringClient.Eventing.Events.Events;
+
 namespace Lorlara.PowerAssist.Contracts.Data.MessageNotifications
 {
-    public class MessageNotification
+    public class MessageNotification : PowerAssistBaseEvent
     {
         /// <summary>
         /// Severity of a notification, kept separate from its kind so the same kind can be shown at

@@ -1,0 +1,9 @@
+namespace Ups.MonitoringClient.Eventing.Events.Events
+{
+    /// <summary>
+    /// The configuration file changed.
+    /// </summary>
+    public class ConfigurationChangedNotify : PowerAssistBaseEvent
+    {
+    }
+}
