@@ -13,7 +13,6 @@ using Lorlara.PowerAssist.Contracts.Data.Requests;
 using Lorlara.PowerAssist.Contracts.Data.Responses;
 using Lorlara.PowerAssist.Contracts.Data.Ups;
 using Lorlara.PowerAssist.DataManagement.Database.Enums;
-using Lorlara.PowerAssist.MonitoringService.EventServer;
 using Lorlara.PowerAssist.MonitoringService.Monitoring;
 using Lorlara.PowerAssist.UpsLogging.Reading;
 using MQTTnet;
