@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Lorlara.PowerAssist.Contracts.Data;
 using Lorlara.PowerAssist.Data.Configuration;
@@ -17,15 +15,6 @@ public class RemoteServerTests
 
     public RemoteServerTests(ServiceFixture service) => _service = service;
 
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task MonitoringServerClient_CallsAnotherInstance_AndAFailureIsAResponseNotAThrow()
     {
@@ -41,7 +30,7 @@ public class RemoteServerTests
             Assert.NotNull((await client.UpsDeviceInformationAsync()).Data);
         }
 
-        using var refused = new MonitoringServerClient("127.0.0.1", ClosedPort(), 5);
+        using var refused = new MonitoringServerClient("127.0.0.1", ServiceFixture.ClosedPort(), 5);
         var response = await refused.Ping();
         Assert.False(response.Succeeded);
         Assert.NotNull(response.Error.ErrorMessage);
@@ -57,7 +46,7 @@ public class RemoteServerTests
             var notice = JsonSerializer.Deserialize<UpsConnectionStatusNotify>(e.ApplicationMessage.ConvertPayloadToString());
             if (notice.MessageNotificationType == MessageNotificationType.UnableToConnectToMasterServer) received.TrySetResult(notice);
         });
-        var closedPort = ClosedPort();
+        var closedPort = ServiceFixture.ClosedPort();
         try
         {
             _service.ChangeConfiguration(c =>

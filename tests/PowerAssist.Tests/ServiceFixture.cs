@@ -73,6 +73,18 @@ public sealed class ServiceFixture : IDisposable
         }
     }
 
+    /// <summary>
+    /// A loopback port that nothing listens on.
+    /// </summary>
+    public static int ClosedPort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static async Task<IMqttClient> ConnectEventClientAsync(Action<MqttApplicationMessageReceivedEventArgs> onMessage)
     {
         var client = new MqttClientFactory().CreateMqttClient();

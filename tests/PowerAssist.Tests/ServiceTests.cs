@@ -173,11 +173,7 @@ public class ServiceTests
             Assert.True(_service.Get<bool>("SendTestEmail"));
             Assert.Contains("Subject: Power Assist Test E-mail", peer.WaitForData());
         }
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        UseSmtpPort(closedPort);
+        UseSmtpPort(ServiceFixture.ClosedPort());
         Assert.False(_service.Get<bool>("SendTestEmail"));
     }
 
