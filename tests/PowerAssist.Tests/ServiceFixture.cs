@@ -20,21 +20,30 @@ public sealed class ServiceFixture : IDisposable
     public ServiceFixture()
     {
         File.Delete(ConfigFile);
-        var executable = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../008_LorlaraPowerAssistMonitoringServ/bin/Debug/net10.0/Ups.MonitoringService"));
-        _process = Process.Start(new ProcessStartInfo(executable) { RedirectStandardOutput = true, RedirectStandardError = true });
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        Client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator })
-        {
-            BaseAddress = new Uri("https://127.0.0.1:8210/api/PowerAssist/")
-        };
+        _process = StartService(Executable);
+        Client = CreateClient(8210);
         Services = new ServiceCollection()
             .AddDbContext<PowerAssistDbContext>(opt => opt.UseSqlite($"data source={ConfigurationClient.GetDatabaseConnectionString()}"))
             .BuildServiceProvider();
         WaitUntil(() => Get<bool>("Ping"), TimeSpan.FromSeconds(60));
     }
+
+    public static string Executable => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../008_LorlaraPowerAssistMonitoringServ/bin/Debug/net10.0/Ups.MonitoringService"));
+
+    public static Process StartService(string fileName, params string[] arguments)
+    {
+        var process = Process.Start(new ProcessStartInfo(fileName, arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    public static HttpClient CreateClient(int port) => new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator })
+    {
+        BaseAddress = new Uri($"https://127.0.0.1:{port}/api/PowerAssist/")
+    };
 
     public static string ConfigFile => Path.Combine(ConfigurationClient.GetConfigFolder().FullName, "PowerAssist-config.xml");
 
