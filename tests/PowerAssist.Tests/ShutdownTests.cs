@@ -6,6 +6,8 @@ using Lorlara.PowerAssist.Contracts.Data;
 using Lorlara.PowerAssist.Contracts.Data.Logs;
 using Lorlara.PowerAssist.Contracts.Data.Responses;
 using Lorlara.PowerAssist.Data.Configuration;
+using Lorlara.PowerAssist.DataManagement.Database;
+using Lorlara.PowerAssist.DataManagement.Database.Entities;
 using Lorlara.PowerAssist.EmailService;
 using Lorlara.PowerAssist.EmailService.Data;
 using Lorlara.PowerAssist.MonitoringService.MessageHub;
@@ -13,7 +15,11 @@ using Lorlara.PowerAssist.MonitoringService.Monitoring;
 using Lorlara.PowerAssist.MonitoringService.Monitoring.Data;
 using Lorlara.PowerAssist.MonitoringService.SystemUtilities;
 using Ups.MonitoringClient.Monitoring;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using System.Xml.Serialization;
 using Xunit;
+using UpsRow = Lorlara.PowerAssist.DataManagement.Database.Entities.Ups;
 
 namespace PowerAssist.Tests;
 
@@ -205,6 +211,59 @@ public class ShutdownTests
         finally
         {
             _service.ChangeConfiguration(c => c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb, s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("connectionType: FromUsb"));
+        }
+    }
+
+    [Fact]
+    public void ScheduledShutdown_ShutsDownAtItsMinute_AndDisablesADayThatDoesNotRepeat()
+    {
+        var before = SnmpTests.SudoLog().Length;
+        var at = DateTime.Now.AddSeconds(65 - DateTime.Now.Second);
+        using var instance = new SecondInstance(c =>
+        {
+            var day = c.ScheduledShutdown.DaysOfWeek[(int)at.DayOfWeek];
+            (day.Enabled, day.RepeatEnabled, day.Hours, day.Minutes) = (true, false, (short)at.Hour, (short)at.Minute);
+        });
+
+        ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(75));
+        ServiceFixture.WaitUntil(() =>
+        {
+            using var file = File.OpenRead(Path.Combine(SecondInstance.ConfigFolder, "PowerAssist-config.xml"));
+            return !((ConfigurationData)new XmlSerializer(typeof(ConfigurationData)).Deserialize(file)).ScheduledShutdown.DaysOfWeek[(int)at.DayOfWeek].Enabled;
+        }, TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public void LogCleanupJob_DeletesRowsOlderThanTheRetention_AndKeepsNewerOnes()
+    {
+        using var instance = new SecondInstance(_ => { });
+        var services = new ServiceCollection().AddDbContext<PowerAssistDbContext>(o => o.UseSqlite($"data source={Path.Combine(SecondInstance.ConfigFolder, "PowerAssistLogs.db")}")).BuildServiceProvider();
+        var old = DateTime.Now.AddDays(-400);
+        using (var scope = services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PowerAssistDbContext>();
+            db.Ups.Add(new UpsRow { UniqueIdentifier = "old", LastConnectedTimestamp = old, Reading = { new Reading { ReadingTypeId = 1, InitialReadingTimestamp = old, LatestReadingTimestamp = old, Value = "1" } } });
+            db.Ups.Add(new UpsRow
+            {
+                UniqueIdentifier = "new", LastConnectedTimestamp = DateTime.Now,
+                Reading = { new Reading { ReadingTypeId = 1, InitialReadingTimestamp = old, LatestReadingTimestamp = old, Value = "1" }, new Reading { ReadingTypeId = 1, InitialReadingTimestamp = DateTime.Now, LatestReadingTimestamp = DateTime.Now, Value = "2" } },
+                Event = { new Event { EventTypeId = 1, Timestamp = old, Note = "old" }, new Event { EventTypeId = 1, Timestamp = DateTime.Now, Note = "new" } }
+            });
+            db.SaveChanges();
+        }
+
+        // Rebuilding the jobs runs the cleanup at once.
+        instance.ChangeConfiguration(c => c.UpsPolling.ConnectionRetryCount++);
+        ServiceFixture.WaitUntil(() =>
+        {
+            using var scope = services.CreateScope();
+            return !scope.ServiceProvider.GetRequiredService<PowerAssistDbContext>().Ups.Any(u => u.UniqueIdentifier == "old");
+        }, TimeSpan.FromSeconds(20));
+        using (var scope = services.CreateScope())
+        {
+            var kept = scope.ServiceProvider.GetRequiredService<PowerAssistDbContext>().Ups.Include(u => u.Reading).Include(u => u.Event).Single(u => u.UniqueIdentifier == "new");
+            Assert.Equal("2", Assert.Single(kept.Reading).Value);
+            Assert.Equal("new", Assert.Single(kept.Event).Note);
         }
     }
 }
