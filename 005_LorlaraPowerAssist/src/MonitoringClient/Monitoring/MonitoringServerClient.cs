@@ -13,7 +13,7 @@ namespace Ups.MonitoringClient.Monitoring
     /// </summary>
     public class MonitoringServerClient : IDisposable
     {
-        private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+        internal static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
         private readonly HttpClient _httpClient;
 
@@ -34,11 +34,17 @@ namespace Ups.MonitoringClient.Monitoring
 
         public Task<MonitoringClientResponse<List<UpsDeviceInformation>>> UpsDeviceInformationAsync() => GetAsync<List<UpsDeviceInformation>>("");
 
-        private async Task<MonitoringClientResponse<T>> GetAsync<T>(string route)
+        private Task<MonitoringClientResponse<T>> GetAsync<T>(string route) => SendAsync<T>(_httpClient, new HttpRequestMessage(HttpMethod.Get, route));
+
+        /// <summary>
+        /// Sends the request and reads the JSON answer; a refused call, a timeout or an error status
+        /// comes back as a response that did not succeed.
+        /// </summary>
+        internal static async Task<MonitoringClientResponse<T>> SendAsync<T>(HttpClient httpClient, HttpRequestMessage request)
         {
             try
             {
-                using var response = await _httpClient.GetAsync(route);
+                using var response = await httpClient.SendAsync(request);
                 var body = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
                     return new MonitoringClientResponse<T>(JsonSerializer.Deserialize<T>(body, JsonOptions));
