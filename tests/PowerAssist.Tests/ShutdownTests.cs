@@ -218,14 +218,15 @@ public class ShutdownTests
     public void ScheduledShutdown_ShutsDownAtItsMinute_AndDisablesADayThatDoesNotRepeat()
     {
         var before = SnmpTests.SudoLog().Length;
-        var at = DateTime.Now.AddSeconds(65 - DateTime.Now.Second);
+        // The cron fires at the start of this minute: 15 to 75 seconds from now.
+        var at = DateTime.Now.AddSeconds(75);
         using var instance = new SecondInstance(c =>
         {
             var day = c.ScheduledShutdown.DaysOfWeek[(int)at.DayOfWeek];
             (day.Enabled, day.RepeatEnabled, day.Hours, day.Minutes) = (true, false, (short)at.Hour, (short)at.Minute);
         });
 
-        ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(75));
+        ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(90));
         ServiceFixture.WaitUntil(() =>
         {
             using var file = File.OpenRead(Path.Combine(SecondInstance.ConfigFolder, "PowerAssist-config.xml"));
