@@ -9,6 +9,8 @@ internal static class TestEnvironment
 {
     public static readonly string SudoLog = Path.Combine(Path.GetTempPath(), "powerassist-tests-sudo.log");
 
+    public static string ReadSudoLog() => File.Exists(SudoLog) ? File.ReadAllText(SudoLog) : "";
+
     /// <summary>
     /// Any OS shutdown that a test reaches runs stubs/bin/sudo, which only records the command.
     /// </summary>

@@ -65,8 +65,7 @@ public class RemoteServerTests
         }
         finally
         {
-            _service.ChangeConfiguration(c => c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb,
-                s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("connectionType: FromUsb"));
+            _service.RestoreUsbMonitoring();
         }
     }
 }

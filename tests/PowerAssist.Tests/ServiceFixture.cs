@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
 using Lorlara.PowerAssist.Configuration;
+using Lorlara.PowerAssist.Configuration.Data;
+using Lorlara.PowerAssist.Data.Configuration;
 using Lorlara.PowerAssist.DataManagement.Database;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -64,6 +66,16 @@ public sealed class ServiceFixture : IDisposable
         }
         WaitUntil(() => applied(this), TimeSpan.FromSeconds(20));
     }
+
+    /// <summary>
+    /// Back to USB monitoring with the default polling and shutdown settings, as a test that changed them leaves it.
+    /// </summary>
+    public void RestoreUsbMonitoring() => ChangeConfiguration(c =>
+    {
+        c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb;
+        c.Configuration.UpsPolling = new UpsPollingConfigItem();
+        c.Configuration.Shutdown = new ShutdownConfigItem();
+    }, s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("connectionType: FromUsb"));
 
     public static void WaitUntil(Func<bool> condition, TimeSpan timeout)
     {

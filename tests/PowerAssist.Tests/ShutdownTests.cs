@@ -144,7 +144,7 @@ public class ShutdownTests
     [Fact]
     public void SystemShutdownHelper_RunsTheOsCommandOrTheScript_UnlessTheIgnoreFlagIsSet()
     {
-        var before = SnmpTests.SudoLog().Length;
+        var before = TestEnvironment.ReadSudoLog().Length;
         var flag = Path.Combine(ConfigurationClient.GetConfigFolder().FullName, "IgnorePowerAssistShutdown.flag");
         File.WriteAllText(flag, "");
         try
@@ -158,10 +158,10 @@ public class ShutdownTests
 
         var helper = new SystemShutdownHelper();
         helper.Shutdown(120, false, null);
-        ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -h +2"), TimeSpan.FromSeconds(10));
+        ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +2"), TimeSpan.FromSeconds(10));
         helper.CancelShutdown();
-        ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -c"), TimeSpan.FromSeconds(10));
-        Assert.DoesNotContain("shutdown -h now", SnmpTests.SudoLog()[before..]);
+        ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -c"), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain("shutdown -h now", TestEnvironment.ReadSudoLog()[before..]);
 
         var marker = Path.GetTempFileName();
         File.Delete(marker);
@@ -177,7 +177,7 @@ public class ShutdownTests
     [Fact]
     public void CloneMonitoring_MirrorsTheMaster_AndShutsDownWhenTheMasterStaysOffline()
     {
-        var before = SnmpTests.SudoLog().Length;
+        var before = TestEnvironment.ReadSudoLog().Length;
         _service.ChangeConfiguration(c =>
         {
             c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromSnmp;
@@ -202,22 +202,22 @@ public class ShutdownTests
             ServiceFixture.WaitUntil(() => clone.Get<List<DataLogItem>>("DataLog?upsUniqueIdentifier=127.0.0.1").Count > 0, TimeSpan.FromSeconds(10));
             Assert.True(clone.Get<bool>("PingServer"));
             Assert.True(clone.Get<ShutdownConfigResponse>("ShutdownConfig").MultipleUpses);
-            Assert.DoesNotContain("shutdown", SnmpTests.SudoLog()[before..]);
+            Assert.DoesNotContain("shutdown", TestEnvironment.ReadSudoLog()[before..]);
 
             clone.ChangeConfiguration(c => c.ServerConnection.ClientConnection.RemoteServerPort = ServiceFixture.ClosedPort());
             ServiceFixture.WaitUntil(() => clone.Get<List<UpsDeviceInformation>>("").Count == 0, TimeSpan.FromSeconds(30));
-            ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(30));
+            ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(30));
         }
         finally
         {
-            _service.ChangeConfiguration(c => c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb, s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("connectionType: FromUsb"));
+            _service.RestoreUsbMonitoring();
         }
     }
 
     [Fact]
     public void ScheduledShutdown_ShutsDownAtItsMinute_AndDisablesADayThatDoesNotRepeat()
     {
-        var before = SnmpTests.SudoLog().Length;
+        var before = TestEnvironment.ReadSudoLog().Length;
         // The cron fires at the start of this minute: 15 to 75 seconds from now.
         var at = DateTime.Now.AddSeconds(75);
         using var instance = new SecondInstance(c =>
@@ -226,7 +226,7 @@ public class ShutdownTests
             (day.Enabled, day.RepeatEnabled, day.Hours, day.Minutes) = (true, false, (short)at.Hour, (short)at.Minute);
         });
 
-        ServiceFixture.WaitUntil(() => SnmpTests.SudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(90));
+        ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(90));
         ServiceFixture.WaitUntil(() =>
         {
             using var file = File.OpenRead(Path.Combine(SecondInstance.ConfigFolder, "PowerAssist-config.xml"));

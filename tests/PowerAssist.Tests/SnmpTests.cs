@@ -33,12 +33,10 @@ public class SnmpTests
         Assert.Equal(0, set.ExitCode);
     }
 
-    internal static string SudoLog() => File.Exists(TestEnvironment.SudoLog) ? File.ReadAllText(TestEnvironment.SudoLog) : "";
-
     [Fact]
     public void SnmpMonitoring_ShowsTheStandIn_AndOnBatteryBelowTheThresholdShutsDownUntilAcReturns()
     {
-        var sudoBefore = SudoLog().Length;
+        var sudoBefore = TestEnvironment.ReadSudoLog().Length;
         try
         {
             _service.ChangeConfiguration(c =>
@@ -59,22 +57,17 @@ public class SnmpTests
 
             SnmpSet("127.0.0.1", ChargeRemaining, 40);
             SnmpSet("127.0.0.1", OutputSource, 5);
-            ServiceFixture.WaitUntil(() => SudoLog()[sudoBefore..].Contains("shutdown -h now"), TimeSpan.FromSeconds(20));
+            ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[sudoBefore..].Contains("shutdown -h now"), TimeSpan.FromSeconds(20));
             Assert.False(Assert.Single(_service.Get<List<UpsDeviceInformation>>("")).Status.IsAcPresent);
 
             SnmpSet("127.0.0.1", OutputSource, 3);
-            ServiceFixture.WaitUntil(() => SudoLog()[sudoBefore..].Contains("shutdown -c"), TimeSpan.FromSeconds(20));
+            ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[sudoBefore..].Contains("shutdown -c"), TimeSpan.FromSeconds(20));
         }
         finally
         {
             SnmpSet("127.0.0.1", OutputSource, 3);
             SnmpSet("127.0.0.1", ChargeRemaining, 100);
-            _service.ChangeConfiguration(c =>
-            {
-                c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb;
-                c.Configuration.UpsPolling = new UpsPollingConfigItem();
-                c.Configuration.Shutdown = new ShutdownConfigItem();
-            }, s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("connectionType: FromUsb"));
+            _service.RestoreUsbMonitoring();
         }
     }
 

@@ -73,11 +73,7 @@ public class WirelessTests
         }
         finally
         {
-            _service.ChangeConfiguration(c =>
-            {
-                c.Configuration.ServerConnection.ConnectionType = ServerConnectionTypes.FromUsb;
-                c.Configuration.UpsPolling = new Lorlara.PowerAssist.Configuration.Data.UpsPollingConfigItem();
-            }, s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("connectionType: FromUsb"));
+            _service.RestoreUsbMonitoring();
         }
     }
 
