@@ -16,6 +16,14 @@ namespace Lorlara.PowerAssist.SnmpProcessor
     /// </summary>
     public class UpsSnmpProcessor
     {
+        /// <summary>
+        /// Every property of a device and its status that names an OID, with its attribute.
+        /// </summary>
+        private static readonly List<(PropertyInfo Property, OidAttribute Attribute)> OidProperties = typeof(UpsDeviceInformation).GetProperties()
+            .Concat(typeof(UpsStatus).GetProperties())
+            .SelectMany(p => p.GetCustomAttributes<OidAttribute>().Select(a => (p, a)))
+            .ToList();
+
         public List<UpsDeviceInformation> GetUpsInformation(ServerConnectionConfigItem serverConnection)
         {
             var upses = serverConnection.SnmpConnection.SnmpUpses.Where(u => !string.IsNullOrEmpty(u.HostName)).ToList();
@@ -56,15 +64,12 @@ namespace Lorlara.PowerAssist.SnmpProcessor
         {
             if (ups.SnmpVersion == SnmpUpsConfigItem.SnmpVersionTypes.V3) return false;
 
-            var targets = typeof(UpsDeviceInformation).GetProperties().Select(p => (Property: p, Target: (object)information))
-                .Concat(typeof(UpsStatus).GetProperties().Select(p => (Property: p, Target: (object)information.Status)))
-                .SelectMany(t => t.Property.GetCustomAttributes<OidAttribute>().Select(a => (t.Property, t.Target, Attribute: a)))
-                .ToList();
-            var values = SnmpGetRequest.Get(ups.HostName, ups.Port, community, targets.SelectMany(t => t.Attribute.OidList).Distinct(), timeoutMilliseconds);
+            var values = SnmpGetRequest.Get(ups.HostName, ups.Port, community, OidProperties.SelectMany(t => t.Attribute.OidList).Distinct(), timeoutMilliseconds);
             if (values == null) return false;
 
-            foreach (var (property, target, attribute) in targets)
+            foreach (var (property, attribute) in OidProperties)
             {
+                object target = property.DeclaringType == typeof(UpsStatus) ? information.Status : information;
                 var raw = attribute.OidList.Select(o => values.GetValueOrDefault(o.TrimStart('.'))).FirstOrDefault(v => v != null);
                 if (raw == null) continue;
                 object value = attribute.ConverterType switch
