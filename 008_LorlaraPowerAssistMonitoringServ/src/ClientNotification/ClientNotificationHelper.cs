@@ -33,7 +33,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                                                    ConfigurationData configurationData)
         {
             // Each notification type maps to one sender. An unmapped value, including
-            // ShutdownTimer, which is sent through NotifyClientOfShutdownAsync instead, throws
+            // Monitoring, which is sent through NotifyClientOfShutdownAsync instead, throws
             // here, so a new type needs its own case.
             switch (notificationType)
             {

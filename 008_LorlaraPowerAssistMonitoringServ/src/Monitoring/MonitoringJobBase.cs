@@ -698,7 +698,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 		{
 			var upsDeviceInfoList = upsDataCollection.UpsMonitoringContexts.Select(m => m.CurrentDeviceInformation).ToList();
 
-			// Only the first call sets a deadline: AfterXMinutes from now for AfterTimePeriod, and
+			// Only the first call sets a deadline: AfterXMinutes from now for ShutdownType.AfterXMinutes, and
 			// 5 seconds from now for every other type. Later calls keep that deadline and only
 			// repeat the notice. Clearing DateTimeToShutdown when AC returns is what lets a new
 			// deadline be set.

@@ -89,8 +89,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                     switch (UpsMonitoringProcessor)
                     {
-                        // A HID processor is kept only when the new type is SecondaryServer. A
-                        // switch to PrimaryServer therefore builds a fresh HID processor.
+                        // A HID processor is kept only when the new type is FromUsb. A
+                        // switch to FromUnknown therefore builds a fresh HID processor.
                         case UpsMonitoringHidProcessor:
                             if (ConfigurationClient.ServerConnectionType == ServerConnectionTypes.FromUsb)
                                 changeMonitoringProcessor = false;
