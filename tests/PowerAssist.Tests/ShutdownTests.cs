@@ -195,8 +195,8 @@ public class ShutdownTests
                 c.ServerConnection.ClientConnection.ShutdownIfRemotePowerAssistIsOffline = true;
                 c.ServerConnection.ClientConnection.RemotePowerAssistOfflineMaxTimeInSeconds = 1;
             });
-            ServiceFixture.WaitUntil(() => clone.Get<List<UpsDeviceInformation>>("").Count == 2, TimeSpan.FromSeconds(30));
-            var mirrored = clone.Get<List<UpsDeviceInformation>>("");
+            var mirrored = new List<UpsDeviceInformation>();
+            ServiceFixture.WaitUntil(() => (mirrored = clone.Get<List<UpsDeviceInformation>>("")).Count == 2, TimeSpan.FromSeconds(30));
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, mirrored.Select(u => u.UpsUniqueIdentifier).Order());
             Assert.All(mirrored, u => Assert.Equal(("Altaria 1500", (int)UpsDeviceConnectionTypes.Network), (u.ModelNumber, u.ConnectionTypeId)));
             ServiceFixture.WaitUntil(() => clone.Get<List<DataLogItem>>("DataLog?upsUniqueIdentifier=127.0.0.1").Count > 0, TimeSpan.FromSeconds(10));
