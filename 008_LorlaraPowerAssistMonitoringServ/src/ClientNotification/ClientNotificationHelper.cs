@@ -145,7 +145,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                                                                                  UpsDataCollection upsDataCollection,
                                                                                  ConfigurationData configurationData)
         {
-            // Reported at error level, since a missing heartbeat from the master server is treated
+            // Reported at Critical level, since a missing heartbeat from the master server is treated
             // as more serious than the warning-level UPS connection notices.
             MessageNotification messageNotification = new MessageNotification
                                                       {
@@ -162,7 +162,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                                                                            UpsDataCollection upsDataCollection,
                                                                            ConfigurationData configuration)
         {
-            // Also error level, matching the missing-heartbeat notice.
+            // Also Critical level, matching the missing-heartbeat notice.
             MessageNotification messageNotification = new MessageNotification
                                                       {
                                                           Level = MessageNotification.NotificationLevel.Critical,

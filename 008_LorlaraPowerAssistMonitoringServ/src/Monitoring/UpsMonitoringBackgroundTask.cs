@@ -142,7 +142,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     }
 
                     UpsMonitoringProcessor.PrepareMonitoringJobs(UpsDataCollection);
-                    // Clients get ConnectionStatus when no devices remain, and AllClear otherwise.
+                    // Clients get UnableToConnectToUps when no devices remain, and UpsConnectionEstablished otherwise.
                     ClientNotificationHelper.NotifyClientAsync(devicecCount == 0 ? MessageNotificationType.UnableToConnectToUps : MessageNotificationType.UpsConnectionEstablished, null, null, ConfigurationClient.Configuration).Wait(stoppingToken);
 
                     ScheduledSystemShutdownProcessor.EstablishShutdownJobs(true);
