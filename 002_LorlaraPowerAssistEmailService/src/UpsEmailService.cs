@@ -44,13 +44,13 @@ namespace Lorlara.PowerAssist.EmailService
 
             using ( SmtpClient client = new() )
             {
-                // SSL and TLS both map to Auto, so the port decides: MailKit uses implicit SSL on
-                // port 465 and STARTTLS when the server offers it on other ports. Any other
+                // For SSL and TLS the port decides: implicit SSL on port 465, STARTTLS on other
+                // ports, and the connection fails when the server does not offer it. Any other
                 // connection type sends in the clear.
                 client.Connect( serverConfiguration.SmtpServer, serverConfiguration.Port,
                            serverConfiguration.SmtpConnectionType == SmtpConnectionType.SSL ||
                            serverConfiguration.SmtpConnectionType == SmtpConnectionType.TLS
-                               ? MailKit.Security.SecureSocketOptions.Auto
+                               ? serverConfiguration.Port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls
                                : MailKit.Security.SecureSocketOptions.None );
 
                 if ( serverConfiguration.UseAuthentication == true )

@@ -20,5 +20,6 @@ public class CommonLibTests
     {
         var range = IpRangeFinder.GetIpRange(IPAddress.Parse("10.0.0.254"), IPAddress.Parse("10.0.1.1")).ToList();
         Assert.Equal(new[] { "10.0.0.254", "10.0.0.255", "10.0.1.0", "10.0.1.1" }, range);
+        Assert.Equal(new[] { "255.255.255.254", "255.255.255.255" }, IpRangeFinder.GetIpRange(IPAddress.Parse("255.255.255.254"), IPAddress.Parse("255.255.255.255")).Take(3));
     }
 }

@@ -22,10 +22,28 @@ public class ConfigurationTests
         using var client = new ConfigurationClient(false);
 
         Assert.True(File.Exists(ConfigFile));
+        Assert.Equal(UnixFileMode.None, File.GetUnixFileMode(ConfigFile) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite));
         Assert.Equal(ServerConnectionTypes.FromUsb, client.ServerConnectionType);
         var snmpUpses = client.Configuration.ServerConnection.SnmpConnection.SnmpUpses;
         Assert.Equal(2, snmpUpses.Count);
         Assert.All(snmpUpses, u => Assert.Equal("public", UpsRsa.Decrypt(u.V1V2Connection.PublicCommunityString)));
+    }
+
+    [Fact]
+    public void Getter_AfterTheReloadOfAHalfWrittenFileFailed_LoadsTheFileAgain()
+    {
+        File.Delete(ConfigFile);
+        var client = new ConfigurationClient();
+        var saved = File.ReadAllText(ConfigFile);
+        File.WriteAllText(ConfigFile, "<ConfigurationData>");
+        // The reload runs a second after the change and fails on the half-written file.
+        Thread.Sleep(2500);
+        File.WriteAllText(ConfigFile, saved);
+
+        var read = Task.Run(() => client.Configuration);
+        Assert.True(read.Wait(TimeSpan.FromSeconds(5)), "The getter did not return.");
+        Assert.Equal(ServerConnectionTypes.FromUsb, read.Result.ServerConnection.ConnectionType);
+        client.Dispose();
     }
 
     [Fact]

@@ -37,4 +37,15 @@ public class EmailServiceTests
         Assert.Contains("No AC detected", data);
         Assert.Contains("ops@example.com", data);
     }
+
+    [Fact]
+    public void Send_WithTls_FailsWhenTheServerOffersNoStartTls_InsteadOfSendingInTheClear()
+    {
+        using var peer = new SmtpPeer();
+        var message = new EmailMessage { Subject = "UPS on battery", Content = "No AC detected", ToAddresses = new List<EmailAddress> { new EmailAddress { Address = "ops@example.com" } }, FromAddresses = new List<EmailAddress> { new EmailAddress { Address = "ups@example.com" } } };
+        var server = new EmailServerConfiguration { SmtpServer = "127.0.0.1", Port = peer.Port, SmtpConnectionType = SmtpConnectionType.TLS };
+
+        Assert.Throws<NotSupportedException>(() => new UpsEmailService().Send(message, server));
+        Assert.Null(peer.Data);
+    }
 }

@@ -26,10 +26,13 @@ public class HidProcessorTests
         device.FeatureReports[2] = new byte[] { 2, 0x2C, 0x01, 138, 0 };
         // Report 3: input voltage of one phase, under the input collection.
         device.FeatureReports[3] = new byte[] { 3, 0x60, 0x09 };
+        // Report 4: delay before reboot as a 32-bit field.
+        device.FeatureReports[4] = new byte[] { 4, 0x2C, 0x01, 0, 0 };
         var upsHidDevice = new UpsHidDevice(1, device);
         upsHidDevice.Reports.Add(new UpsHidReportItem { Id = 1, Usages = { Usage(0x8500d0, 1, 1, 0), Usage(0x850044, 1, 1, 1), Usage(0x840091, 8, 2), Usage(0x850066, 8, 3) } });
         upsHidDevice.Reports.Add(new UpsHidReportItem { Id = 2, Usages = { Usage(0x850068, 16, 1), Usage(0x840030, 16, 3, parent: 0x840024) } });
         upsHidDevice.Reports.Add(new UpsHidReportItem { Id = 3, Usages = { Usage(0x840030, 16, 1, parent: 0x84001A) } });
+        upsHidDevice.Reports.Add(new UpsHidReportItem { Id = 4, Usages = { Usage(0x840055, 32, 1) } });
 
         var info = UpsHidProcessor.GetUpsInformation(upsHidDevice, 1);
 
@@ -40,6 +43,7 @@ public class HidProcessorTests
         Assert.True(info.Status.IsCharging);
         Assert.Equal(87, info.Status.RemainingCapacityInPercent);
         Assert.Equal(300, info.Status.RunTimeToEmptyInSeconds);
+        Assert.Equal(300, info.Status.DelayBeforeRebootInSeconds);
         Assert.Equal(13.8, info.Status.BatteryVoltage!.Value, 3);
         Assert.Equal(240.0, Assert.Single(info.Status.InputVoltages.Voltages)!.Value, 3);
         // No AC: RefineValues turns the reported Normal source into Battery.

@@ -14,11 +14,12 @@ namespace Lorlara.PowerAssist.CommonLib.IpAddressUtilities
     /// </summary>
     public static IEnumerable<string> GetIpRange(IPAddress startIp, IPAddress endIp)
     {
-      uint start = IpToUint(startIp.GetAddressBytes());
+      // A wider counter, so a range that ends at 255.255.255.255 still ends.
+      ulong start = IpToUint(startIp.GetAddressBytes());
       uint end = IpToUint(endIp.GetAddressBytes());
       while (start <= end)
       {
-        yield return new IPAddress(Convert.ToInt64(ReverseBytesArray(start))).ToString();
+        yield return new IPAddress(Convert.ToInt64(ReverseBytesArray((uint)start))).ToString();
         start++;
       }
     }

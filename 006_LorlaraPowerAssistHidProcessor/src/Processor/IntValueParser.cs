@@ -12,15 +12,17 @@ namespace Lorlara.PowerAssist.HidProcessor.Processor
         public void SetValue(ReflectionProperty prop, UpsStatus status, byte[] reportData, UpsHidUsageItem usageItem, double? exponent = null)
         {
             ulong convertedValue = ConvertValue(usageItem.ElementNumberOfBits, usageItem.ByteIndex, usageItem.BitIndex, reportData);
-            // A cast to int wraps values above int.MaxValue. Enums are built from the raw number,
-            // so undefined values still come through.
-            prop.SetValue(status, prop.PropertyType.BaseType == typeof(Enum) ? Enum.ToObject(prop.PropertyType, (int)convertedValue) : (int)convertedValue);
+            // A cast to int wraps values above int.MaxValue, and a short target gets a short. Enums
+            // are built from the raw number, so undefined values still come through.
+            object number = prop.PropertyType == typeof(short) || prop.PropertyType == typeof(short?) ? (short)convertedValue : (int)convertedValue;
+            prop.SetValue(status, prop.PropertyType.BaseType == typeof(Enum) ? Enum.ToObject(prop.PropertyType, (int)convertedValue) : number);
         }
 
         public void SetValue(ReflectionMethod setMethod, UpsStatus status, byte[] reportData, UpsHidUsageItem usageItem, double? exponent = null)
         {
             ulong value = ConvertValue(usageItem.ElementNumberOfBits, usageItem.ByteIndex, usageItem.BitIndex, reportData);
-            setMethod.Invoke(status, setMethod.Parameters[0].ParameterType.BaseType == typeof(Enum) ? Enum.ToObject(setMethod.Parameters[0].ParameterType, (int)value) : (int)value);
+            object number = setMethod.Parameters[0].ParameterType == typeof(short) || setMethod.Parameters[0].ParameterType == typeof(short?) ? (short)value : (int)value;
+            setMethod.Invoke(status, setMethod.Parameters[0].ParameterType.BaseType == typeof(Enum) ? Enum.ToObject(setMethod.Parameters[0].ParameterType, (int)value) : number);
         }
     }
 }

@@ -31,9 +31,8 @@ namespace Lorlara.PowerAssist.HidProcessor.Processor
                     var currentBitIndex = startingBitIndex;
                     for (var i = 0UL; i < numberOfBits; i++)
                     {
-                        // Reads only the starting byte, so a field that would cross into the next
-                        // byte throws once the bit index passes 7.
-                        bitArray[(int)i] = dataToConvert[startingByteIndex].GetBitBool(currentBitIndex++);
+                        // A field that crosses into the next byte goes on reading from that byte.
+                        bitArray[(int)i] = dataToConvert[startingByteIndex + currentBitIndex / 8].GetBitBool(currentBitIndex++ % 8);
                     }
 
                     return bitArray.BitArrayToU64();

@@ -43,10 +43,7 @@ namespace Lorlara.PowerAssist.Configuration.Data
             V3Connection = new SnmpV3ConnectionConfigItem();
         }
 
-        /// <summary>
-        /// Not a DataMember, so a stored V3 choice is not kept and the constructor default V1V2 is
-        /// used on load.
-        /// </summary>
+        [DataMember]
         public SnmpVersionTypes SnmpVersion { get; set; }
 
         [DataMember]

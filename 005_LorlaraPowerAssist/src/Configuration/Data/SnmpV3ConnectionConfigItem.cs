@@ -31,18 +31,19 @@ namespace Lorlara.PowerAssist.Configuration.Data
             Aes256
         }
 
-        /// <summary>
-        /// These members lack DataMember, so none of the V3 settings are written with the
-        /// configuration.
-        /// </summary>
+        [DataMember]
         public string AuthenticationSecret { get; set; }
 
+        [DataMember]
         public string PrivacySecret { get; set; }
 
+        [DataMember]
         public Snmpv3AuthenticationTypes AuthenticationType { get; set; } = Snmpv3AuthenticationTypes.None;
 
+        [DataMember]
         public Snmpv3PrivacyTypes PrivacyType { get; set; } = Snmpv3PrivacyTypes.None;
 
+        [DataMember]
         public string UserName { get; set; }
     }
 }

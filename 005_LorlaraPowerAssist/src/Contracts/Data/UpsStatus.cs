@@ -70,7 +70,7 @@ namespace Lorlara.PowerAssist.Contracts.Data
         [HidUsage("0x850068")]
         public int? RunTimeToEmptyInSeconds { get; set; }
 
-        [Oid(".1.3.6.1.2.1.33.1.8.4.0", OidAttribute.ConverterTypes.MinutesToSeconds)]
+        [Oid(".1.3.6.1.2.1.33.1.8.4.0")]
         [HidUsage("0x840055")]
         public int? DelayBeforeRebootInSeconds { get; set; }
 

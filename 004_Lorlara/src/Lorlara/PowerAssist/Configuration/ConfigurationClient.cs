@@ -25,7 +25,8 @@ namespace Lorlara.PowerAssist.Configuration
     {
         public const string LogsFolderName = "logs";
         public const string CertsFolderName = "certificates";
-        System.Threading.SemaphoreSlim _loadingConfigurationSemaphore = new System.Threading.SemaphoreSlim(1);
+        // Reentrant, so the Configuration getter can load the file while it holds the lock.
+        private readonly object _loadingConfigurationLock = new object();
         private ConfigurationData _configuration;
         private const string ConfigurationFileName = "PowerAssist-config.xml";
         private const string PowerAssistDb = "PowerAssistLogs.db";
@@ -42,7 +43,7 @@ namespace Lorlara.PowerAssist.Configuration
         {
             get
             {
-                _loadingConfigurationSemaphore.Wait();
+                Monitor.Enter(_loadingConfigurationLock);
                 try
                 {
                     if (_configuration == null)
@@ -53,7 +54,7 @@ namespace Lorlara.PowerAssist.Configuration
                 }
                 finally
                 {
-                    _loadingConfigurationSemaphore.Release();
+                    Monitor.Exit(_loadingConfigurationLock);
                 }
             }
         }
@@ -73,7 +74,7 @@ namespace Lorlara.PowerAssist.Configuration
         }
         private void InitializeConfiguration(bool lookForInstallerCommandLineChanges = true)
         {
-            _loadingConfigurationSemaphore.Wait();
+            Monitor.Enter(_loadingConfigurationLock);
             try
             {
                 string configFile = GetConfigurationFilePath();
@@ -93,14 +94,14 @@ namespace Lorlara.PowerAssist.Configuration
                     EstablishDefaultSnmpConfigItems(_configuration);
                     SerializeConfigToFile(_configuration, configFile);
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                        MacOrLinuxShellExec($"chmod a+rwx {configFile}");
+                        MacOrLinuxShellExec($"chmod a+r,go-w {configFile}");
                 }
                 if (lookForInstallerCommandLineChanges)
                     UpdateConfigurationFromInstallerCommandLineOptions();
             }
             finally
             {
-                _loadingConfigurationSemaphore.Release();
+                Monitor.Exit(_loadingConfigurationLock);
             }
         }
         private void SerializeConfigToFile(ConfigurationData configurationData, string configFilePath)
@@ -285,7 +286,7 @@ namespace Lorlara.PowerAssist.Configuration
                 else
                 {
                     InitializeConfigFolderPath(configLocationProcess);
-                    MacOrLinuxShellExec("chmod -R a+rwx /home/shared/Altaria");
+                    MacOrLinuxShellExec("chmod -R a+rX,go-w /home/shared/Altaria");
                 }
                 return configLocationProcess;
             }
@@ -331,7 +332,7 @@ namespace Lorlara.PowerAssist.Configuration
             // Create a new process
             var escapedCmd = cmd.Replace("\"", "\\\"");
 
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
