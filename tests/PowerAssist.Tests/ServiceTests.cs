@@ -110,7 +110,7 @@ public class ServiceTests
     {
         var id = Guid.NewGuid().ToString("N");
         var config = new ConfigurationData();
-        var device = new UpsDeviceInformation { UpsUniqueIdentifier = id, ModelNumber = "Pro 1500", Manufacturer = "Altaria", Version = "1.0", Status = new UpsStatus { RemainingCapacityInPercent = 87, RunTimeToEmptyInSeconds = 1200, IsAcPresent = true, BatteryVoltage = 13.6 } };
+        var device = new UpsDeviceInformation { UpsUniqueIdentifier = id, ModelNumber = "Pro 1500", Manufacturer = "Altaria", Version = "1.0", Status = new UpsStatus { RemainingCapacityInPercent = 87, RunTimeToEmptyInSeconds = 1200, IsAcPresent = true } };
         device.Status.SetInputVoltage(230);
         device.Status.SetInputVoltage(231);
         MonitoringProbe.Log(new UpsMonitoringContext(id, config) { CurrentDeviceInformation = device }, config, _service.Services);
@@ -126,6 +126,7 @@ public class ServiceTests
         var data = _service.Get<List<DataLogItem>>($"DataLog?upsUniqueIdentifier={id}");
         Assert.Equal("87", data.Single(d => d.ReadingType == nameof(ReadingTypes.RemainingCapacity)).Reading);
         Assert.Equal("minutes", data.Single(d => d.ReadingType == nameof(ReadingTypes.RunTimeToEmpty)).UnitType);
+        Assert.Equal("", data.Single(d => d.ReadingType == nameof(ReadingTypes.BatteryVoltage)).Reading);
         Assert.Contains("RemainingCapacity,87", _service.Client.GetStringAsync($"DataLogCsv?upsUniqueIdentifier={id}").Result);
         var trend = Assert.Single(_service.Get<List<DataLogItem>>($"Trend?upsUniqueIdentifier={id}&readingTypeId={ReadingTypes.InputVoltage.Value}&phaseIndex=1"));
         Assert.Equal("231", trend.Reading);
@@ -175,6 +176,35 @@ public class ServiceTests
         }
         UseSmtpPort(ServiceFixture.ClosedPort());
         Assert.False(_service.Get<bool>("SendTestEmail"));
+    }
+
+    [Fact]
+    public void ConfigurationChange_ThatTheSchedulerRefuses_IsLogged()
+    {
+        var logFolder = Path.Combine(ConfigurationClient.GetConfigFolder().FullName, ConfigurationClient.LogsFolderName);
+        int Errors() => Directory.GetFiles(logFolder, "PowerAssistDiagnostics*.txt").Sum(f =>
+        {
+            using var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd().Split("Error while establishing Heartbeat job").Length - 1;
+        });
+        var before = Errors();
+        try
+        {
+            // A heartbeat every 0 seconds: Quartz refuses the trigger.
+            _service.ChangeConfiguration(c =>
+            {
+                c.Configuration.ServerConnection.ClientConnection.ShutdownIfRemotePowerAssistIsOffline = true;
+                c.Configuration.ServerConnection.HeartbeatCheckPollRateInSeconds = 0;
+            }, _ => Errors() > before);
+        }
+        finally
+        {
+            _service.ChangeConfiguration(c =>
+            {
+                c.Configuration.ServerConnection.ClientConnection.ShutdownIfRemotePowerAssistIsOffline = false;
+                c.Configuration.ServerConnection.HeartbeatCheckPollRateInSeconds = 5;
+            }, s => s.Client.GetStringAsync("ServerConnectionConfigYaml").Result.Contains("heartbeatCheckPollRateInSeconds: 5"));
+        }
     }
 
     [Fact]

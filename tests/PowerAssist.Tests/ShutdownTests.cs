@@ -162,12 +162,21 @@ public class ShutdownTests
         helper.CancelShutdown();
         ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -c"), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain("shutdown -h now", TestEnvironment.ReadSudoLog()[before..]);
+        // Less than a minute is rounded up, not down to an immediate shutdown.
+        helper.Shutdown(30, false, null);
+        ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +1"), TimeSpan.FromSeconds(10));
+        helper.CancelShutdown();
 
         var marker = Path.GetTempFileName();
         File.Delete(marker);
         var script = marker + ".sh";
         File.WriteAllText(script, $"touch {marker}\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // A cancelled scripted shutdown does not run its script.
+        helper.Shutdown(1, true, script);
+        helper.CancelShutdown();
+        Thread.Sleep(2000);
+        Assert.False(File.Exists(marker));
         helper.Shutdown(0, true, script);
         ServiceFixture.WaitUntil(() => File.Exists(marker), TimeSpan.FromSeconds(10));
         File.Delete(marker);
@@ -206,7 +215,7 @@ public class ShutdownTests
 
             clone.ChangeConfiguration(c => c.ServerConnection.ClientConnection.RemoteServerPort = ServiceFixture.ClosedPort());
             ServiceFixture.WaitUntil(() => clone.Get<List<UpsDeviceInformation>>("").Count == 0, TimeSpan.FromSeconds(30));
-            ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(30));
+            ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +1"), TimeSpan.FromSeconds(30));
         }
         finally
         {
@@ -226,7 +235,7 @@ public class ShutdownTests
             (day.Enabled, day.RepeatEnabled, day.Hours, day.Minutes) = (true, false, (short)at.Hour, (short)at.Minute);
         });
 
-        ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +0"), TimeSpan.FromSeconds(90));
+        ServiceFixture.WaitUntil(() => TestEnvironment.ReadSudoLog()[before..].Contains("shutdown -h +1"), TimeSpan.FromSeconds(90));
         ServiceFixture.WaitUntil(() =>
         {
             using var file = File.OpenRead(Path.Combine(SecondInstance.ConfigFolder, "PowerAssist-config.xml"));

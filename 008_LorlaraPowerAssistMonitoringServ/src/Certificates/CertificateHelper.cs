@@ -122,9 +122,8 @@ public static class CertificateHelper
             // On Windows the OpenSSL binary and its config are expected beside the running
             // assembly; other platforms use the system openssl and /etc/ssl config.
             args += $" -config \"{openSslConfPath}\"";
-            // These paths are not quoted, so a certificate folder containing spaces splits into
-            // separate arguments.
-            args += $" -keyout {Path.Combine(certFolder, SERVER_KEY_FILE_NAME)} -out {Path.Combine(certFolder, SERVER_CERT_FILE_NAME)}";
+            // The paths are quoted, so a certificate folder containing spaces stays one argument.
+            args += $" -keyout \"{Path.Combine(certFolder, SERVER_KEY_FILE_NAME)}\" -out \"{Path.Combine(certFolder, SERVER_CERT_FILE_NAME)}\"";
 
             SystemShellExecuteHelper.WindowsShellExec(openSslPath, exePath!, args);
         }
@@ -132,7 +131,7 @@ public static class CertificateHelper
         {
             var opensslConfPath = Path.Combine("/etc/ssl", OPENSSL_CONF_FILE_NAME);
             args = $"{OPENSSL_FILE_NAME} {args} -config \"{opensslConfPath}\"";
-            args += $" -keyout {GetCertFilePath(SERVER_KEY_FILE_NAME)} -out {GetCertFilePath(SERVER_CERT_FILE_NAME)}";
+            args += $" -keyout \"{GetCertFilePath(SERVER_KEY_FILE_NAME)}\" -out \"{GetCertFilePath(SERVER_CERT_FILE_NAME)}\"";
 
             SystemShellExecuteHelper.MacOrLinuxShellExec(args);
         }

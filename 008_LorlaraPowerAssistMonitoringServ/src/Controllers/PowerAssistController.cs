@@ -467,7 +467,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
 
             try
             {
-                using var stream = new FileStream(filePathToValidate, FileMode.Open);
+                using var stream = new FileStream(filePathToValidate, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 return stream.CanRead ? FileAccessValidationTypes.FileOk : FileAccessValidationTypes.FileCannotBeRead;
             }
             catch

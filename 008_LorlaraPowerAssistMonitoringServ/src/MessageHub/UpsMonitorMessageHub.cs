@@ -74,7 +74,7 @@ namespace Lorlara.PowerAssist.MonitoringService.MessageHub
                     {
                         HostName = d.IpAddress,
                         Port = 161,
-                        PublicCommunityString = CommonLib.Security.UpsRsa.Encrypt("public")
+                        PublicCommunityString = CommonLib.Security.UpsRsa.Encrypt(community)
                     });
                 });
 
@@ -153,7 +153,7 @@ namespace Lorlara.PowerAssist.MonitoringService.MessageHub
 
             try
             {
-                await using var fileCheck = new System.IO.FileStream(filePathToValidate, System.IO.FileMode.Open);
+                await using var fileCheck = new System.IO.FileStream(filePathToValidate, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 return fileCheck.CanRead ? FileAccessValidationTypes.Valid : FileAccessValidationTypes.NoPermissions;
             }
             catch

@@ -42,6 +42,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 		private const string DataLog = "DataLog";
 		private const string EventLog = "EventLog";
 		protected static bool JobIsRunning;
+		private static readonly object JobIsRunningLock = new();
 
 		/// <summary>
 		/// This is the main method that is called by the job when it is triggered. It will retrieve the necessary data from the job map and pass it to the abstract ExecuteMonitoringJob method.
@@ -56,8 +57,11 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 				// JobIsRunning is static, so it is shared by every class derived from
 				// MonitoringJobBase. A trigger that fires while any monitoring job is still
 				// executing returns at once and does nothing.
-				if (JobIsRunning) return Task.CompletedTask;
-				JobIsRunning = true;
+				lock (JobIsRunningLock)
+				{
+					if (JobIsRunning) return Task.CompletedTask;
+					JobIsRunning = true;
+				}
 				if (!(context.JobDetail.JobDataMap["ConfigurationData"] is ConfigurationData configurationData)) throw new Exception($"The {JobName} does not contain the Configuration Data in the job map.");
 				if (!(context.JobDetail.JobDataMap["IUpsEmailService"] is IUpsEmailService emailService)) throw new Exception($"The {JobName} does not contain the IUpsEmailService in the job map.");
 				if (!(context.JobDetail.JobDataMap["UpsDataCollection"] is UpsDataCollection upsDataCollection)) throw new Exception($"The {JobName} does not contain the UpsDataCollection in the job map.");
@@ -107,7 +111,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 			bool anyCov = false;
 			bool covDetected;
 
-			var dbContext = serviceProvider.CreateScope().ServiceProvider.GetRequiredService<PowerAssistDbContext>();
+			using var scope = serviceProvider.CreateScope();
+			var dbContext = scope.ServiceProvider.GetRequiredService<PowerAssistDbContext>();
 
 			Ups ups = LogDeviceInformation(monitoringStatus.CurrentDeviceInformation, ts, dbContext);
 
@@ -228,7 +233,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 		{
 			string delimiter = configurationData.Logs.EventLogFile.EventLogDelimiter;
 
-			var dbContext = serviceProvider.CreateScope().ServiceProvider.GetRequiredService<PowerAssistDbContext>();
+			using var scope = serviceProvider.CreateScope();
+			var dbContext = scope.ServiceProvider.GetRequiredService<PowerAssistDbContext>();
 
 			// The device row is created or updated first so the event can be attached to it before
 			// one SaveChanges commits both.
@@ -266,7 +272,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
 			// A new row starts with equal initial and latest timestamps. Later unchanged passes
 			// advance only the latest one.
-			ups.Reading.Add(new Reading {ReadingTypeId = readingType.Value, InitialReadingTimestamp = timestamp, LatestReadingTimestamp = timestamp, Value = readingValue.ToString()});
+			ups.Reading.Add(new Reading {ReadingTypeId = readingType.Value, InitialReadingTimestamp = timestamp, LatestReadingTimestamp = timestamp, Value = $"{readingValue}"});
 
 			string value = $"{readingValue}";
 			if (readingType.DataType == DataTypes.Percent)

@@ -35,9 +35,9 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                     if(deviceInformation == null)
                     {
-                        // A null reading ends the whole run, so devices later in the list are not
-                        // polled and nothing is pushed, logged or checked this time.
-                        return;
+                        // A device with no reading is skipped; the devices after it are still
+                        // polled, pushed, logged and checked.
+                        continue;
                     }
 
                     var foundMatch = false;

@@ -54,7 +54,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                 // Scheduling with StartNow already fires once; the explicit trigger below adds a
                 // second immediate run carrying the same job data.
-                UpsSchedulerBase.Scheduler.ScheduleJob(monitoringJobDetail, trigger);
+                UpsSchedulerBase.Scheduler.ScheduleJob(monitoringJobDetail, trigger).Wait();
                 UpsSchedulerBase.Scheduler.TriggerJob(monitoringJobDetail.Key, jobMap);
             }
             catch (Exception e)

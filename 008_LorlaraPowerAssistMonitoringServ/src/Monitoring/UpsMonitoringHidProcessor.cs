@@ -148,7 +148,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     .Build();
 
 
-                UpsSchedulerBase.Scheduler.ScheduleJob(job, trigger);
+                UpsSchedulerBase.Scheduler.ScheduleJob(job, trigger).Wait();
                 // Fires once right away besides the schedule, so the first status arrives without
                 // waiting for the trigger.
                 UpsSchedulerBase.Scheduler.TriggerJob(job.Key, jobDataMap);
@@ -173,7 +173,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                 {
                     exceptions.ForEach(ex =>
                     {
-                        Serilog.Log.Logger.Error("{UnableToConnectLocalizedText} {RetryCount:1} {RetryAttemptsLocalizedText}",
+                        Serilog.Log.Logger.Error("{UnableToConnectLocalizedText}",
                             LocalizerHelper.GetLocalizedStringNumberedParms("Service.Unable to connect to UPS {0} after {1} retry attempts", ex.Message.Trim(), retryCount)
                             );
                     });

@@ -24,8 +24,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
     /// </summary>
     internal class UpsMonitoringProcessorClone : UpsMonitoringProcessorBase
     {
-        public UpsMonitoringProcessorClone(ConfigurationClient configurationClient, IUpsEmailService emailService)
-            : base(configurationClient, emailService)
+        public UpsMonitoringProcessorClone(ConfigurationClient configurationClient, IUpsEmailService emailService, IServiceProvider serviceProvider)
+            : base(configurationClient, emailService, serviceProvider)
         {
         }
 
@@ -57,7 +57,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                 // ScheduleJob stores the job and its trigger, and it rejects a repeating trigger
                 // with a zero interval, so StatusPollingIntervalInSeconds must be at least 1.
-                UpsSchedulerBase.Scheduler.ScheduleJob(upsMonitorJobDetail, upsMonitorTrigger);
+                UpsSchedulerBase.Scheduler.ScheduleJob(upsMonitorJobDetail, upsMonitorTrigger).Wait();
 
                 // This fires one extra run now, apart from the repeating trigger, and only works
                 // after ScheduleJob has stored the job.

@@ -35,8 +35,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
         [ImportMany("IUpsHidProcessor")]
         List<IUpsHidProcessor> UpsHidProcessors { get; set; }
 
-        public UpsMonitoringProcessorMaster(ConfigurationClient configurationClient, IUpsEmailService emailService)
-            : base(configurationClient, emailService)
+        public UpsMonitoringProcessorMaster(ConfigurationClient configurationClient, IUpsEmailService emailService, IServiceProvider serviceProvider)
+            : base(configurationClient, emailService, serviceProvider)
         {
         }
 
@@ -145,7 +145,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
                 // Same rules as the secondary node: the interval must be at least 1, and the job
                 // must be stored before TriggerJob.
-                UpsSchedulerBase.Scheduler.ScheduleJob(upsMonitorJobDetail, upsMonitorTrigger);
+                UpsSchedulerBase.Scheduler.ScheduleJob(upsMonitorJobDetail, upsMonitorTrigger).Wait();
 
                 UpsSchedulerBase.Scheduler.TriggerJob(upsMonitorJobDetail.Key, dataMap);
             }
@@ -172,7 +172,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     {
                         // One entry per failed unit, using the trimmed exception message as the
                         // unit name.
-                        Serilog.Log.Logger.Error("{UnableToConnectLocalizedText} {RetryCount:1} {RetryAttemptsLocalizedText}", LocalizerHelper.GetLocalizedStringNumberedParms("Service.Unable to connect to UPS {0} after {1} retry attempts", ex.Message.Trim(), retryCount));
+                        Serilog.Log.Logger.Error("{UnableToConnectLocalizedText}", LocalizerHelper.GetLocalizedStringNumberedParms("Service.Unable to connect to UPS {0} after {1} retry attempts", ex.Message.Trim(), retryCount));
                     });
                 }
 

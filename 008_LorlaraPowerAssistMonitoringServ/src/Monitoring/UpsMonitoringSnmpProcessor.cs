@@ -51,7 +51,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     .Build();
 
 
-                UpsSchedulerBase.Scheduler.ScheduleJob(job, trigger);
+                UpsSchedulerBase.Scheduler.ScheduleJob(job, trigger).Wait();
                 // Immediate extra run, so status is available before the first interval ends.
                 UpsSchedulerBase.Scheduler.TriggerJob(job.Key, jobDataMap);
             }

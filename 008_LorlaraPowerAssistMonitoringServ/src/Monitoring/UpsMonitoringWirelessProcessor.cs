@@ -45,7 +45,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                     .Build();
 
 
-                UpsSchedulerBase.Scheduler.ScheduleJob(job, trigger);
+                UpsSchedulerBase.Scheduler.ScheduleJob(job, trigger).Wait();
                 // Immediate extra run on top of the repeating schedule.
                 UpsSchedulerBase.Scheduler.TriggerJob(job.Key, jobDataMap);
             }

@@ -39,7 +39,7 @@ namespace Lorlara.PowerAssist.MonitoringService.SystemUtilities
                     CreateNoWindow = true,
                 };
 
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo = info;
                 ProcessOnOutputDataReceived(false, $"arguments={process.StartInfo.Arguments}");
                 process.OutputDataReceived += (sender, args) => ProcessOnOutputDataReceived(false, args.Data);
@@ -72,7 +72,7 @@ namespace Lorlara.PowerAssist.MonitoringService.SystemUtilities
                     Arguments = $"/c \"{escapedArgs}\"",
                     Verb = "runas"
                 };
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo = info;
                 ProcessOnOutputDataReceived(false, $"arguments={process.StartInfo.Arguments}");
                 process.OutputDataReceived += (sender, args) => ProcessOnOutputDataReceived(false, args.Data);
@@ -110,7 +110,7 @@ namespace Lorlara.PowerAssist.MonitoringService.SystemUtilities
                      Arguments = string.IsNullOrEmpty(args)? string.Empty : args,
                      Verb = "runas"
                  };
-                 var process = new Process();
+                 using var process = new Process();
                  process.StartInfo = info;
                  ProcessOnOutputDataReceived(false, $"arguments={process.StartInfo.Arguments}");
                  process.OutputDataReceived += (sender, eventArgs) => ProcessOnOutputDataReceived(false, eventArgs.Data);
@@ -144,7 +144,7 @@ namespace Lorlara.PowerAssist.MonitoringService.SystemUtilities
         {
             var escapedArgs = cmd.Replace("\"", "\\\"");
 
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo = new ProcessStartInfo
                 {

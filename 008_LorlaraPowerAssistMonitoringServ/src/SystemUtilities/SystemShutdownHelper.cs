@@ -78,7 +78,7 @@ namespace Lorlara.PowerAssist.MonitoringService.SystemUtilities
             else
             {
                 // ReSharper disable once StringLiteralTypo
-                SystemShellExecuteHelper.MacOrLinuxShellExec(timeoutInSeconds == 0 ? "sudo shutdown -h now" : $"sudo shutdown -h +{timeoutInSeconds / 60}");
+                SystemShellExecuteHelper.MacOrLinuxShellExec(timeoutInSeconds == 0 ? "sudo shutdown -h now" : $"sudo shutdown -h +{(timeoutInSeconds + 59) / 60}");
             }
         }
 
@@ -103,11 +103,13 @@ namespace Lorlara.PowerAssist.MonitoringService.SystemUtilities
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
+                ScriptedShutdownTimer.Stop();
                 // ReSharper disable once StringLiteralTypo
                 SystemShellExecuteHelper.MacOrLinuxShellExec("sudo killall shutdown");
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
+                ScriptedShutdownTimer.Stop();
                 // ReSharper disable once StringLiteralTypo
                 SystemShellExecuteHelper.MacOrLinuxShellExec("sudo shutdown -c");
             }

@@ -42,9 +42,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Jobs
                     throw new Exception($"The {JobName} does not contain the IServiceProvider in the job map.");
                 }
 
-                // The scope is never disposed, so the DbContext lives until the garbage collector
-                // reclaims it.
-                var dbContext = serviceProvider.CreateScope().ServiceProvider.GetRequiredService<PowerAssistDbContext>();
+                using var scope = serviceProvider.CreateScope();
+                var dbContext = scope.ServiceProvider.GetRequiredService<PowerAssistDbContext>();
 
                 // Retention counts back from local time; for example, 30 days on the 31st keeps
                 // readings dated from the 1st onwards.

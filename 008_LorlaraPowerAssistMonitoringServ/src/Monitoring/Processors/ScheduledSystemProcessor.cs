@@ -87,7 +87,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                     .WithSimpleSchedule(x => x.WithIntervalInSeconds(ConfigurationClient.Configuration.ServerConnection.HeartbeatCheckPollRateInSeconds).RepeatForever())
                     .Build();
 
-                Scheduler.ScheduleJob(job, trigger);
+                Scheduler.ScheduleJob(job, trigger).Wait();
             }
             catch (Exception ex)
             {
@@ -117,7 +117,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                     .WithSimpleSchedule(x => x.WithIntervalInHours(24).RepeatForever())
                     .Build();
 
-                Scheduler.ScheduleJob(job, trigger);
+                Scheduler.ScheduleJob(job, trigger).Wait();
             }
             catch (Exception ex)
             {
@@ -159,7 +159,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                             .WithCronSchedule(r.CronExpression)
                             .Build();
 
-                        Scheduler.ScheduleJob(job, trigger);
+                        Scheduler.ScheduleJob(job, trigger).Wait();
                     });
             }
             catch (Exception ex)

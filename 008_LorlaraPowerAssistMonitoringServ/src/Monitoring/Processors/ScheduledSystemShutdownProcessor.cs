@@ -96,7 +96,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                     })
                     .Build();
 
-                Scheduler.ScheduleJob(allUpsesJob, allUpsesTrigger);
+                Scheduler.ScheduleJob(allUpsesJob, allUpsesTrigger).Wait();
 
             }
             catch (System.Exception err)
@@ -137,7 +137,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                     .WithCronSchedule(r.CronExpression)
                     .Build();
 
-                    Scheduler.ScheduleJob(allUpsesJob, allUpsesTrigger);
+                    Scheduler.ScheduleJob(allUpsesJob, allUpsesTrigger).Wait();
                 });
             }
             catch (System.Exception err)

@@ -47,9 +47,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
             var jobKeys = Scheduler?.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(jobGroupKey)).Result;
             foreach (var jobKey in jobKeys!)
             {
-                // The deletion is not awaited, so a rebuild right after this can run while the old
-                // job still exists.
-                Scheduler!.DeleteJob(jobKey);
+                // Waits for the deletion, so a rebuild right after this finds the old job gone.
+                Scheduler!.DeleteJob(jobKey).Wait();
             }
         }
 
