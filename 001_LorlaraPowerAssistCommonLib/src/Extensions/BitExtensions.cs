@@ -30,16 +30,16 @@ namespace Lorlara.PowerAssist.CommonLib.Extensions
     public static ulong BitArrayToU64(this BitArray ba)
     {
       // Bits past index 63 are ignored, and bit i of the array becomes bit i of the result.
-      int num = System.Math.Min(64, ba.Count);
-      ulong num2 = 0uL;
-      for (int i = 0; i < num; i++)
+      int bitCount = System.Math.Min(64, ba.Count);
+      ulong result = 0uL;
+      for (int i = 0; i < bitCount; i++)
       {
         if (ba.Get(i))
         {
-          num2 |= (ulong)(1L << (i % 64));
+          result |= (ulong)(1L << (i % 64));
         }
       }
-      return num2;
+      return result;
     }
   }
 }

@@ -32,25 +32,25 @@ namespace Lorlara.PowerAssist.CommonLib.IpAddressUtilities
 
     private static uint IpToUint(byte[] ipBytes)
     {
-      ByteConverter bitConverter = new ByteConverter();
+      ByteConverter byteConverter = new ByteConverter();
       uint ipUint = 0;
       int shift = 24;
       foreach (byte b in ipBytes)
       {
         if (ipUint == 0)
         {
-          ipUint = (uint)bitConverter.ConvertTo(b, typeof(uint)) << shift;
+          ipUint = (uint)byteConverter.ConvertTo(b, typeof(uint)) << shift;
           shift -= 8;
           continue;
         }
 
         if (shift >= 8)
         {
-          ipUint = ipUint + ((uint)bitConverter.ConvertTo(b, typeof(uint)) << shift);
+          ipUint = ipUint + ((uint)byteConverter.ConvertTo(b, typeof(uint)) << shift);
         }
         else
         {
-          ipUint += (uint)bitConverter.ConvertTo(b, typeof(uint));
+          ipUint += (uint)byteConverter.ConvertTo(b, typeof(uint));
         }
         shift -= 8;
       }
