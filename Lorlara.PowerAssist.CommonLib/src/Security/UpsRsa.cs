@@ -17,7 +17,7 @@ namespace Lorlara.PowerAssist.CommonLib.Security
     /// Each key is parsed once and then reused by later calls. There is no locking, so two threads
     /// making the first call together may each build an instance.
     /// </summary>
-    private static RSA _cachedPreviousRsa = null;
+    private static RSA _cachedRsa1 = null;
 
     /// <summary>
     /// Decodes previousKey from Base64 to ASCII XML in the RSAKeyValue format, then imports every element
@@ -25,9 +25,9 @@ namespace Lorlara.PowerAssist.CommonLib.Security
     /// </summary>
     private static RSA LoadPreviousKey()
     {
-      if (_cachedPreviousRsa != null)
+      if (_cachedRsa1 != null)
       {
-        return _cachedPreviousRsa;
+        return _cachedRsa1;
       }
 
       RSA rsa = RSA.Create();
@@ -61,20 +61,20 @@ namespace Lorlara.PowerAssist.CommonLib.Security
       }
 
       rsa.ImportParameters(parameters);
-      _cachedPreviousRsa = rsa;
+      _cachedRsa1 = rsa;
 
-      return _cachedPreviousRsa;
+      return _cachedRsa1;
     }
 
-    private static RSA _cachedCurrentRsa = null;
+    private static RSA _cachedRsa2 = null;
     /// <summary>
     /// Same parsing as LoadPreviousKey, but for currentKey. This is the key both Encrypt and Decrypt try first.
     /// </summary>
     private static RSA LoadCurrentKey()
     {
-      if (_cachedCurrentRsa != null)
+      if (_cachedRsa2 != null)
       {
-        return _cachedCurrentRsa;
+        return _cachedRsa2;
       }
 
       RSA rsa = RSA.Create();
@@ -106,9 +106,9 @@ namespace Lorlara.PowerAssist.CommonLib.Security
       }
 
       rsa.ImportParameters(parameters);
-      _cachedCurrentRsa = rsa;
+      _cachedRsa2 = rsa;
 
-      return _cachedCurrentRsa;
+      return _cachedRsa2;
     }
 
     /// <summary>
