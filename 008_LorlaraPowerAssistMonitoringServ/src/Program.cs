@@ -62,7 +62,7 @@ namespace Lorlara.PowerAssist.MonitoringService
                 config.DefaultApiVersion = new ApiVersion(1, 1);
                 config.AssumeDefaultVersionWhenUnspecified = true;
                 config.ReportApiVersions = true;
-            }).AddDbContext<PowerAssistDbContext>(opt => opt.UseSqlite($"data source={ConfigurationClient.GetDatabaseConnectionString()}"))
+            }).AddDbContext<PowerAssistDbContext>(opt => opt.UseSqlite($"data source={ConfigurationClient.GetDatabaseFilePath()}"))
                 .AddValidatorsFromAssemblyContaining(typeof(ShutdownConfigValidator));
             var app = builder.Build();
             // The scope is disposed only when Main returns, so this context lives for the whole

@@ -25,7 +25,7 @@ public sealed class ServiceFixture : IDisposable
         _process = StartService(Executable);
         Client = CreateClient(8210);
         Services = new ServiceCollection()
-            .AddDbContext<PowerAssistDbContext>(opt => opt.UseSqlite($"data source={ConfigurationClient.GetDatabaseConnectionString()}"))
+            .AddDbContext<PowerAssistDbContext>(opt => opt.UseSqlite($"data source={ConfigurationClient.GetDatabaseFilePath()}"))
             .BuildServiceProvider();
         WaitUntil(() => Get<bool>("Ping"), TimeSpan.FromSeconds(60));
     }

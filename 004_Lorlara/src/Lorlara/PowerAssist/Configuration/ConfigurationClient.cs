@@ -239,10 +239,9 @@ namespace Lorlara.PowerAssist.Configuration
                 Directory.CreateDirectory(folder);
             return folder;
         }
-        public static string GetDatabaseConnectionString()
+        public static string GetDatabaseFilePath()
         {
-            var dbFile = Path.Combine(GetConfigFolder().FullName,  PowerAssistDb);
-            return dbFile;
+            return Path.Combine(GetConfigFolder().FullName,  PowerAssistDb);
         }
 
         public static DirectoryInfo GetConfigFolder()
@@ -251,54 +250,54 @@ namespace Lorlara.PowerAssist.Configuration
             {
                 var specialFolder = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData;
 
-                var configLocationProcess = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(specialFolder), "Altaria", "PowerAssist"));
+                var configFolder = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(specialFolder), "Altaria", "PowerAssist"));
 
-                if (!configLocationProcess.Exists)
+                if (!configFolder.Exists)
                 {
-                    InitializeConfigFolderPath(configLocationProcess);
+                    InitializeConfigFolderPath(configFolder);
                 }
-                return configLocationProcess;
+                return configFolder;
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                var configLocationProcess = new DirectoryInfo(Path.Combine("/users", "shared", "Altaria", "PowerAssist"));
+                var configFolder = new DirectoryInfo(Path.Combine("/users", "shared", "Altaria", "PowerAssist"));
 
-                if (configLocationProcess.Exists)
+                if (configFolder.Exists)
                 {
-                    return configLocationProcess;
+                    return configFolder;
                 }
                 else
                 {
                     // The folder will need to exist in /users/shared with group everyone to have permissions to read and write settings
-                    InitializeConfigFolderPath(configLocationProcess);
+                    InitializeConfigFolderPath(configFolder);
                     MacOrLinuxShellExec("chmod -R +ai \"group:everyone allow list,add_file,search,add_subdirectory,delete_child,readattr,writeattr,readextattr,writeextattr,readsecurity,file_inherit,directory_inherit\" /users/shared/Altaria");
                 }
-                return configLocationProcess;
+                return configFolder;
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                var configLocationProcess = new DirectoryInfo(Path.Combine("/home", "shared", "Altaria", "PowerAssist"));
+                var configFolder = new DirectoryInfo(Path.Combine("/home", "shared", "Altaria", "PowerAssist"));
 
-                if (configLocationProcess.Exists)
+                if (configFolder.Exists)
                 {
-                    return configLocationProcess;
+                    return configFolder;
                 }
                 else
                 {
-                    InitializeConfigFolderPath(configLocationProcess);
+                    InitializeConfigFolderPath(configFolder);
                     MacOrLinuxShellExec("chmod -R a+rX,go-w /home/shared/Altaria");
                 }
-                return configLocationProcess;
+                return configFolder;
             }
             else
             {
                 throw new NotSupportedException("Unsupported OS");
             }
         }
-        private static void InitializeConfigFolderPath(DirectoryInfo configLocationProcess)
+        private static void InitializeConfigFolderPath(DirectoryInfo configFolder)
         {
-            CreateFolder(configLocationProcess.FullName);
-            CreateFolder(Path.Combine( configLocationProcess.FullName, LogsFolderName ));
+            CreateFolder(configFolder.FullName);
+            CreateFolder(Path.Combine( configFolder.FullName, LogsFolderName ));
         }
 
         private static void CreateFolder(string fullPath)
@@ -506,13 +505,13 @@ namespace Lorlara.PowerAssist.Configuration
         }
         private CommandLineOptions DeserializeCommandLineOptionsFromFile()
         {
-            var xmlSerializer = new DataContractSerializer(typeof(UsbShutdownInstallerWpfUi.CommandLine.CommandLineOptions));
+            var serializer = new DataContractSerializer(typeof(UsbShutdownInstallerWpfUi.CommandLine.CommandLineOptions));
             if (!File.Exists(_commandLineOptionsFilePath))
                 return null;
             CommandLineOptions cmdOptions;
             using (var reader = new FileStream(_commandLineOptionsFilePath, FileMode.Open))
             {
-                cmdOptions = (CommandLineOptions)xmlSerializer.ReadObject(reader);
+                cmdOptions = (CommandLineOptions)serializer.ReadObject(reader);
                 reader.Close();
                 return cmdOptions;
             }

@@ -114,7 +114,7 @@ namespace Lorlara.PowerAssist.Configuration.Data
         {
             get
             {
-                string[] supportedCultures =
+                return new string[]
                 {
                     "zh", // Chinese
                     "fr-ca", // French (Canada)
@@ -130,8 +130,6 @@ namespace Lorlara.PowerAssist.Configuration.Data
                     "en", // USA English
                     "es-mx" // Mexican Spanish
                 };
-
-                return supportedCultures;
             }
         }
     }
@@ -212,9 +210,7 @@ namespace Lorlara.PowerAssist.Configuration.Data
 
                 // The array is passed as the params argument, so its six entries fill the six
                 // placeholders in order.
-                string cron = string.Format("{0} {1} {2} {3} {4} {5}", cronParts);
-
-                return cron;
+                return string.Format("{0} {1} {2} {3} {4} {5}", cronParts);
             }
         }
     }
