@@ -11,8 +11,7 @@ namespace Lorlara.PowerAssist.Configuration.Data
         /// </summary>
         public static SnmpUpsConfigItem GetDefault()
         {
-            var item =
-                new SnmpUpsConfigItem()
+            return new SnmpUpsConfigItem()
                     {
                         V3Connection =
                             new SnmpV3ConnectionConfigItem()
@@ -28,8 +27,6 @@ namespace Lorlara.PowerAssist.Configuration.Data
                         V1V2Connection = new SnmpV1V2ConnectionConfigItem(),
                         HostName = string.Empty,
                     };
-
-            return item;
         }
 
         /// <summary>

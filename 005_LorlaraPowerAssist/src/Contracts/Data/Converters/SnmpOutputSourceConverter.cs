@@ -8,15 +8,14 @@ public class SnmpOutputSourceConverter : ISnmpConverter<int>
 
     public int Convert(object source)
     {
-        var value = (int)source;
-        return value switch
+        return (int)source switch
         {
-            3 => 0,
-            4 => 2,
-            5 => 1,
-            6 => 4,
-            7 => 3,
-            _ => 6
+            3 => (int)UpsStatus.OutputSourceTypes.Normal,
+            4 => (int)UpsStatus.OutputSourceTypes.Bypass,
+            5 => (int)UpsStatus.OutputSourceTypes.Battery,
+            6 => (int)UpsStatus.OutputSourceTypes.Boosting,
+            7 => (int)UpsStatus.OutputSourceTypes.Reducing,
+            _ => (int)UpsStatus.OutputSourceTypes.None
         };
     }
 }

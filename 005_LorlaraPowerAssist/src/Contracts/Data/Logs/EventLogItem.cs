@@ -22,9 +22,9 @@ public class EventLogItem
         var lineParts = line.Split(',');
         // If the time field does not parse, TimeStamp stays at DateTime.MinValue rather than
         // throwing.
-        if (DateTime.TryParse(lineParts[0], out var result))
+        if (DateTime.TryParse(lineParts[0], out var timeStamp))
         {
-            TimeStamp = result;
+            TimeStamp = timeStamp;
         }
 
         // Fields are filled only when the line has enough parts, so a short line still yields a
