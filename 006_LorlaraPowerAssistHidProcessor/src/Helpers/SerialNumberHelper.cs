@@ -124,17 +124,15 @@ namespace Lorlara.PowerAssist.HidProcessor.Helpers
 
         private static List<string> ParseSerialNumbers(string ioRegStringToParse, string pattern)
         {
-            var search = ioRegStringToParse;
-          
             // Case-insensitive scan that returns every start position where the token occurs.
-            var index = Enumerable.Range(0, search.Length)
-                .Select(index => new { Index = index, Length = (index + pattern.Length) > search.Length ? search.Length - index : pattern.Length })
-                .Where(searchbit => searchbit.Length == pattern.Length && pattern.Equals(search.Substring(searchbit.Index, searchbit.Length), StringComparison.OrdinalIgnoreCase))
+            var tokenStarts = Enumerable.Range(0, ioRegStringToParse.Length)
+                .Select(index => new { Index = index, Length = (index + pattern.Length) > ioRegStringToParse.Length ? ioRegStringToParse.Length - index : pattern.Length })
+                .Where(searchbit => searchbit.Length == pattern.Length && pattern.Equals(ioRegStringToParse.Substring(searchbit.Index, searchbit.Length), StringComparison.OrdinalIgnoreCase))
                 .Select(searchbit => searchbit.Index);
 
             List<string> serialNumbers = new List<string>();
             var tokenLength = pattern.Length;
-            foreach (int indexToken in index)
+            foreach (int indexToken in tokenStarts)
             {
                 serialNumbers.Add(ParseSerialNumber(ioRegStringToParse.Substring(indexToken), tokenLength));
             }

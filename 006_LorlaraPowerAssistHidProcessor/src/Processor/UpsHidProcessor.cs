@@ -72,23 +72,23 @@ namespace Lorlara.PowerAssist.HidProcessor.Processor
 
         private static UpsStatus GetUpsStatus(UpsHidDevice upsDevice)
         {
-            var upsStatusProp = new UpsStatus();
-            var properties = ReflectionCache.Instance.GetReflectionType(typeof(UpsStatus));
+            var upsStatus = new UpsStatus();
+            var statusType = ReflectionCache.Instance.GetReflectionType(typeof(UpsStatus));
             // Each request buffer is this long, whatever the length of the report being read.
             var inputBufferSize = upsDevice.Device.GetMaxFeatureReportLength();
             // One stream is opened for every property read and is disposed when the method
             // returns.
             using var stream = upsDevice.Device.Open();
-            foreach (var prop in properties.Properties)
+            foreach (var prop in statusType.Properties)
             {
                 var usageIdAttr = prop.Attributes.OfType<Contracts.Data.Attributes.HidUsageAttribute>().SingleOrDefault();
                 if (usageIdAttr != null && usageIdAttr.IdsList.Count != 0)
                 {
-                    SetValue(upsStatusProp, prop, upsDevice, stream, inputBufferSize, usageIdAttr);
+                    SetValue(upsStatus, prop, upsDevice, stream, inputBufferSize, usageIdAttr);
                 }
             }
 
-            return upsStatusProp;
+            return upsStatus;
         }
 
         private static void SetValue(UpsStatus upsStatus, ReflectionProperty property, UpsHidDevice upsDevice, HidStream hidStream, int maxInputBufferSize, Contracts.Data.Attributes.HidUsageAttribute hidUsageAttribute)
@@ -176,28 +176,28 @@ namespace Lorlara.PowerAssist.HidProcessor.Processor
         public static (byte[], bool) GetReportData(byte reportNumber, HidStream stream, int maxInputBufferSize, string propertyName)
         {
             int left = 5;
-            Exception? theException = null;
-            byte[]? theData;
+            Exception? lastException = null;
+            byte[]? reportData;
             
             while (left > 0)
             {
                 try
                 {
-                    theData = new byte[maxInputBufferSize];
-                    theData[0] = reportNumber;
+                    reportData = new byte[maxInputBufferSize];
+                    reportData[0] = reportNumber;
 
-                    stream.GetFeature(theData);
-                    return (theData, true);
+                    stream.GetFeature(reportData);
+                    return (reportData, true);
                 }
                 catch (Exception e)
                 {
-                    theException = e;
+                    lastException = e;
                     left--;
                 }
             }
             
 
-            Log.Error("{0} => Property {1} on Report Id {2}", theException?.Message, propertyName, reportNumber);
+            Log.Error("{0} => Property {1} on Report Id {2}", lastException?.Message, propertyName, reportNumber);
             return (null!, false);
         }
 
