@@ -60,7 +60,7 @@ namespace Lorlara.PowerAssist.UpsLogging
                   {
                      configuration
                         .Filter.ByExcluding(Matching.WithProperty<string>("DataLogType", (d) => string.Compare(d, DataLogFilterProperty, System.StringComparison.InvariantCultureIgnoreCase) == 0))//Exclude data logging messages
-                        .WriteTo.File(path: serviceDiagnosticsLogPath.ToString(), restrictedToMinimumLevel: LogEventLevel.Debug, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: configClient.Configuration.Logs.DiagnosticLogFile.MaxFileSizeInBytes, rollOnFileSizeLimit: true, shared: true, rollingInterval: rollingDiagnosticLoginterval, retainedFileCountLimit: configClient.Configuration.Logs.DiagnosticLogFile.RetainedFileCountLimit / 2);
+                        .WriteTo.File(path: serviceDiagnosticsLogPath, restrictedToMinimumLevel: LogEventLevel.Debug, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: configClient.Configuration.Logs.DiagnosticLogFile.MaxFileSizeInBytes, rollOnFileSizeLimit: true, shared: true, rollingInterval: rollingDiagnosticLoginterval, retainedFileCountLimit: configClient.Configuration.Logs.DiagnosticLogFile.RetainedFileCountLimit / 2);
                   }, LogEventLevel.Verbose);
             }
 
@@ -72,7 +72,7 @@ namespace Lorlara.PowerAssist.UpsLogging
                   {
                      configuration
                         .Filter.ByExcluding(Matching.WithProperty<string>("DataLogType", (d) => string.Compare(d, DataLogFilterProperty, System.StringComparison.InvariantCultureIgnoreCase) == 0))//Exclude data logging messages
-                        .WriteTo.File(path: uiDiagnosticsLogPath.ToString(), restrictedToMinimumLevel: LogEventLevel.Debug, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: configClient.Configuration.Logs.DiagnosticLogFile.MaxFileSizeInBytes, rollOnFileSizeLimit: true, shared: true, rollingInterval: rollingDiagnosticLoginterval, retainedFileCountLimit: configClient.Configuration.Logs.DiagnosticLogFile.RetainedFileCountLimit / 2);
+                        .WriteTo.File(path: uiDiagnosticsLogPath, restrictedToMinimumLevel: LogEventLevel.Debug, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: configClient.Configuration.Logs.DiagnosticLogFile.MaxFileSizeInBytes, rollOnFileSizeLimit: true, shared: true, rollingInterval: rollingDiagnosticLoginterval, retainedFileCountLimit: configClient.Configuration.Logs.DiagnosticLogFile.RetainedFileCountLimit / 2);
                   }, LogEventLevel.Verbose);
             }
 

@@ -36,8 +36,7 @@ namespace Lorlara.PowerAssist.UpsLogging.Reading
         public override string ToString()
         {
             var sepChar = '\t';
-            var stamp = $"{TimeStamp}{sepChar}{ReadingType}{sepChar}{Reading}{sepChar}{UnitType}";
-            return stamp;
+            return $"{TimeStamp}{sepChar}{ReadingType}{sepChar}{Reading}{sepChar}{UnitType}";
         }
     }
 }

@@ -32,8 +32,7 @@ namespace Lorlara.PowerAssist.UpsLogging.Reading
         public override string ToString()
         {
             var sepChar = '\t';
-            var stamp = $"{TimeStamp}{sepChar}{Severity}{sepChar}{Message}";
-            return stamp;
+            return $"{TimeStamp}{sepChar}{Severity}{sepChar}{Message}";
         }
     }
 }
