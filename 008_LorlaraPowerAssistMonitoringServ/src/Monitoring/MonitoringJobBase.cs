@@ -367,11 +367,11 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 						// a run time. For example, 1800 s gives 30 minutes, and 30 − 10 = 20. If
 						// no device qualifies, Max gives null, the comparison below is false, and
 						// the message shows −1.
-						int? minsRemainng = upsDevices.Where(u => !(u.Status.IsAcPresent ?? false) && u.Status.RunTimeToEmptyInSeconds.HasValue).Select(d => (d.Status.RunTimeToEmptyInSeconds / 60) - configuration.Shutdown.BatteryTimeRemainingMinutes).Max();
+						int? minutesRemaining = upsDevices.Where(u => !(u.Status.IsAcPresent ?? false) && u.Status.RunTimeToEmptyInSeconds.HasValue).Select(d => (d.Status.RunTimeToEmptyInSeconds / 60) - configuration.Shutdown.BatteryTimeRemainingMinutes).Max();
 						// When the margin is zero or less, shutdown is already due, so no
 						// on-battery e-mail is sent.
-						if (minsRemainng <= 0) return;
-						sb.Append($"{LocalizerHelper.GetLocalizedStringNumberedParms("Service.The computer {0} will be shutdown in {1} minutes", ComputerName, minsRemainng??-1)}");
+						if (minutesRemaining <= 0) return;
+						sb.Append($"{LocalizerHelper.GetLocalizedStringNumberedParms("Service.The computer {0} will be shutdown in {1} minutes", ComputerName, minutesRemaining??-1)}");
 						break;
 					case ShutdownType.BatteryCapacity:
 						// One device or none gives the singular wording. Two or more gives the
@@ -854,17 +854,17 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
 
 				foreach (var newDevice in newDeviceInformationList)
 				{
-					var shouldAdd = false;
+					var found = false;
 					// An existing context keeps its state flags and counters. Only its device
 					// information is replaced.
 					foreach (var mc in updatedMonitoringContexts.Where(t => newDevice.UpsUniqueIdentifier == t.UpsUniqueIdentifier))
 					{
 						mc.CurrentDeviceInformation = newDevice;
-						shouldAdd = true;
+						found = true;
 						break;
 					}
 
-					if (shouldAdd) continue;
+					if (found) continue;
 					updatedMonitoringContexts.Add(new UpsMonitoringContext(newDevice.UpsUniqueIdentifier, configurationData) { CurrentDeviceInformation = newDevice });
 					resetLogging = true;
 				}

@@ -143,10 +143,10 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                             resetLogging = true;
                         });
 
-                        var imec = new UpsMonitoringContextComparer();
+                        var comparer = new UpsMonitoringContextComparer();
                         // Removal goes through the comparer rather than reference equality, so it
                         // relies on how UpsMonitoringContextComparer matches contexts.
-                        var totalCollection = upsDataCollection.UpsMonitoringContexts.Except(notinMasterList, imec).ToList();
+                        var totalCollection = upsDataCollection.UpsMonitoringContexts.Except(notinMasterList, comparer).ToList();
 
                         // Identifiers are matched case-sensitively here, unlike the HID job; a
                         // device reported with different casing becomes a new context.

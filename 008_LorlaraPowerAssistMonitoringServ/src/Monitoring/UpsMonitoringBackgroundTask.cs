@@ -132,22 +132,22 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                 // not UPS units.
                 DeviceList.Local.Changed += new EventHandler<DeviceListChangedEventArgs>((object? sender, DeviceListChangedEventArgs e) =>
                 {
-                    var devicecCount = UpsDeviceDataAccess.GetDeviceCount();
+                    var deviceCount = UpsDeviceDataAccess.GetDeviceCount();
 
                     // Data is reset only when no UPS remains. Otherwise existing entries are
                     // merged by the HID processor.
-                    if (devicecCount == 0)
+                    if (deviceCount == 0)
                     {
                         UpsDataCollection.Reset();
                     }
 
                     UpsMonitoringProcessor.PrepareMonitoringJobs(UpsDataCollection);
                     // Clients get UnableToConnectToUps when no devices remain, and UpsConnectionEstablished otherwise.
-                    ClientNotificationHelper.NotifyClientAsync(devicecCount == 0 ? MessageNotificationType.UnableToConnectToUps : MessageNotificationType.UpsConnectionEstablished, null, null, ConfigurationClient.Configuration).Wait(stoppingToken);
+                    ClientNotificationHelper.NotifyClientAsync(deviceCount == 0 ? MessageNotificationType.UnableToConnectToUps : MessageNotificationType.UpsConnectionEstablished, null, null, ConfigurationClient.Configuration).Wait(stoppingToken);
 
                     ScheduledSystemShutdownProcessor.EstablishShutdownJobs(true);
 
-                    Serilog.Log.Information("Detected UPS connection status change. Found {DeviceCount} connected UPS Devices", devicecCount);
+                    Serilog.Log.Information("Detected UPS connection status change. Found {DeviceCount} connected UPS Devices", deviceCount);
                 });
 
 

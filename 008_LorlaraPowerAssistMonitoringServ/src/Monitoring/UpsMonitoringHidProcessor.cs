@@ -180,11 +180,11 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring
                 }
                 return upsDevices;
             }
-            catch (Exception exEx)
+            catch (Exception e)
             {
                 // "Any" and 1 appear because no specific device or retry count applies when the
                 // whole lookup fails.
-                Serilog.Log.Logger.Error(exEx, LocalizerHelper.GetLocalizedStringNumberedParms("Service.Unable to connect to UPS {0} after {1} retry attempts", "Any", 1));
+                Serilog.Log.Logger.Error(e, LocalizerHelper.GetLocalizedStringNumberedParms("Service.Unable to connect to UPS {0} after {1} retry attempts", "Any", 1));
                 throw;
             }
         }

@@ -7,13 +7,13 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Data
     #nullable enable
     public class UpsDataCollection
     {
-        public bool LockObject { get; set; }
+        public bool IsMerging { get; set; }
         public List<UpsMonitoringContext>? UpsMonitoringContexts { get; set; }
         public void Merge(List<UpsMonitoringContext> mergeFrom, ConfigurationData configurationData)
         {
             try
             {
-                LockObject = true;
+                IsMerging = true;
                 // Never null after construction, because the constructor calls Reset.
                 if (UpsMonitoringContexts!.Count == 0)
                 {
@@ -63,12 +63,12 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Data
                     UpsMonitoringContexts.Clear();
                     UpsMonitoringContexts.AddRange(combined);
                 }
-                LockObject = false;
+                IsMerging = false;
             }
             catch
             {
                 // Clear the flag before rethrowing so a failed merge never leaves it set.
-                LockObject = false;
+                IsMerging = false;
                 throw;
             }
         }

@@ -59,13 +59,13 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                 return;
             }
             
-            EstablishHearbeatCheckJobs();
+            EstablishHeartbeatCheckJobs();
         }
         
         /// <summary>
         /// Establishes the master heartbeat check job
         /// </summary>
-        public void EstablishHearbeatCheckJobs()
+        public void EstablishHeartbeatCheckJobs()
         {
             try
             {
@@ -82,13 +82,13 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                     {"ConfigurationClient", ConfigurationClient }
                 };
 
-                var allUpsesJob = JobBuilder.Create<ScheduledHeartbeatJob>()
-                    .WithIdentity($"{MasterPowerAssistHeartbeatKey}", $"{MasterPowerAssistHeartbeatKey}")
+                var job = JobBuilder.Create<ScheduledHeartbeatJob>()
+                    .WithIdentity(MasterPowerAssistHeartbeatKey, MasterPowerAssistHeartbeatKey)
                     .UsingJobData(jobData)
                     .Build();
 
-                var allUpsesTrigger = TriggerBuilder.Create()
-                    .WithIdentity($"{MasterPowerAssistHeartbeatKey}", $"{MasterPowerAssistHeartbeatKey}")
+                var trigger = TriggerBuilder.Create()
+                    .WithIdentity(MasterPowerAssistHeartbeatKey, MasterPowerAssistHeartbeatKey)
                     .WithSimpleSchedule(x =>
                     {
                         //runs every HeartbeatCheckPollRateInSeconds
@@ -96,7 +96,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Monitoring.Processors
                     })
                     .Build();
 
-                Scheduler.ScheduleJob(allUpsesJob, allUpsesTrigger).Wait();
+                Scheduler.ScheduleJob(job, trigger).Wait();
 
             }
             catch (System.Exception err)
