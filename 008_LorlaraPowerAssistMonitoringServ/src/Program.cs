@@ -45,17 +45,17 @@ namespace Lorlara.PowerAssist.MonitoringService
             // True only when no debugger is attached, "--console" was not passed and the OS is
             // neither macOS nor Linux. The inverted value is passed on as CreateHostBuilder's
             // runAsConsole.
-            var runAsConsole = !Debugger.IsAttached && !args.Contains("--console") && !RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && !RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
-            if (runAsConsole)
+            var runAsService = !Debugger.IsAttached && !args.Contains("--console") && !RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && !RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
+            if (runAsService)
             {
                 // A Windows service does not start in its own folder. This makes relative paths
                 // resolve next to the executable.
                 Directory.SetCurrentDirectory(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName));
             }
-            LoggerFactory.LogToConsole = !runAsConsole;
+            LoggerFactory.LogToConsole = !runAsService;
             LoggerFactory.CreateUpsLogger(false, true);
             // "--console" is removed so the host's command-line configuration never sees it.
-            var builder = CreateHostBuilder(args.Where(arg => arg != "--console").ToArray(), monitoringServiceRestEpaPort, !runAsConsole);
+            var builder = CreateHostBuilder(args.Where(arg => arg != "--console").ToArray(), monitoringServiceRestEpaPort, !runAsService);
 
             builder.Services.AddApiVersioning(config =>
             {

@@ -34,9 +34,7 @@ public static class CertificateHelper
         // The PEM-loaded certificate is round-tripped through a PFX export so the key is held in a
         // form the web server's TLS stack can use; the key from a PEM file alone is not always
         // usable there.
-        var pfx = new X509Certificate2(pem.Export(X509ContentType.Pfx));
-
-        return pfx;
+        return new X509Certificate2(pem.Export(X509ContentType.Pfx));
     }
 
     public static async Task SavePemCertFiles(string keyFileContents, string certFileContents)
@@ -114,9 +112,9 @@ public static class CertificateHelper
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            var exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var openSslPath = Path.Combine(exePath!, OPENSSL_EXE_FILE_NAME);
-            var openSslConfPath = Path.Combine(exePath!, OPENSSL_CONF_FILE_NAME);
+            var exeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            var openSslPath = Path.Combine(exeFolder!, OPENSSL_EXE_FILE_NAME);
+            var openSslConfPath = Path.Combine(exeFolder!, OPENSSL_CONF_FILE_NAME);
             var certFolder = ConfigurationClient.GetCertificateFolder();
 
             // On Windows the OpenSSL binary and its config are expected beside the running
@@ -125,7 +123,7 @@ public static class CertificateHelper
             // The paths are quoted, so a certificate folder containing spaces stays one argument.
             args += $" -keyout \"{Path.Combine(certFolder, SERVER_KEY_FILE_NAME)}\" -out \"{Path.Combine(certFolder, SERVER_CERT_FILE_NAME)}\"";
 
-            SystemShellExecuteHelper.WindowsShellExec(openSslPath, exePath!, args);
+            SystemShellExecuteHelper.WindowsShellExec(openSslPath, exeFolder!, args);
         }
         else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
@@ -139,7 +137,6 @@ public static class CertificateHelper
 
     private static string GetCertFilePath(string fileName)
     {
-        var path = Path.Combine(ConfigurationClient.GetCertificateFolder(), fileName);
-        return path;
+        return Path.Combine(ConfigurationClient.GetCertificateFolder(), fileName);
     }
 }

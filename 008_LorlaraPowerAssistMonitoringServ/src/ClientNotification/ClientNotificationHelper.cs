@@ -218,22 +218,22 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
             }
             else
             {
-                // Despite the variable name, this takes the largest runtime among units that
+                // This takes the largest runtime among units that
                 // report one, so the "all UPS" message quotes the longest remaining runtime. Units
                 // with no runtime value are filtered out first; if none report one, Max over the
                 // nullable ints yields null rather than throwing.
-                int? minRuntimeToEmptyInSeconds = upsDataCollection.UpsMonitoringContexts.Select(u => u.CurrentDeviceInformation).Where(u => u.Status.RunTimeToEmptyInSeconds.HasValue)
+                int? maxRuntimeToEmptyInSeconds = upsDataCollection.UpsMonitoringContexts.Select(u => u.CurrentDeviceInformation).Where(u => u.Status.RunTimeToEmptyInSeconds.HasValue)
                                                                    .Select(d => d.Status.RunTimeToEmptyInSeconds).Max();
 
                 // Nothing is published when no unit reports a runtime, so clients get no message
                 // instead of a misleading zero.
-                if (minRuntimeToEmptyInSeconds is null)
+                if (maxRuntimeToEmptyInSeconds is null)
                 {
                     return;
                 }
 
                 string message = LocalizerHelper.GetLocalizedStringNamedParms("Resources.Notification.RuntimeToEmptyInMinutesChangedAllUps.Message", "batteryMinutesRemaining",
-                                                                              (minRuntimeToEmptyInSeconds.Value / 60).ToString("N0"));
+                                                                              (maxRuntimeToEmptyInSeconds.Value / 60).ToString("N0"));
 
                 await EventServerBackgroundTask.PublishAsync(new MessageNotification
                                                              {
@@ -290,10 +290,10 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                 // The largest remaining charge among units that report one is quoted. Max over
                 // nullable ints returns null when no unit has a value, which the next check
                 // handles.
-                int? maxRemainingPercentInPercent = upsDataCollection.UpsMonitoringContexts.Select(u => u.CurrentDeviceInformation).Where(u => u.Status.RemainingCapacityInPercent.HasValue)
+                int? maxRemainingPercent = upsDataCollection.UpsMonitoringContexts.Select(u => u.CurrentDeviceInformation).Where(u => u.Status.RemainingCapacityInPercent.HasValue)
                                                                      .Select(d => d.Status.RemainingCapacityInPercent).Max();
 
-                if (maxRemainingPercentInPercent is null)
+                if (maxRemainingPercent is null)
                 {
                     return;
                 }
@@ -303,7 +303,7 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
                 // "{batteryCapacityPercent}" and "{shutdownRemainingPercent}". For example, 45
                 // percent left with a configured threshold of 20 gives "45" and "20".
                 string message = LocalizerHelper.GetLocalizedString("Resources.Notification.PercentageToShutdownChanged.Message")
-                                                .Replace("{batteryCapacityPercent}", maxRemainingPercentInPercent.Value.ToString("N0")).Replace("{shutdownRemainingPercent}",
+                                                .Replace("{batteryCapacityPercent}", maxRemainingPercent.Value.ToString("N0")).Replace("{shutdownRemainingPercent}",
                                                                                                                                                 configuration
                                                                                                                                                     .Shutdown
                                                                                                                                                     .BatteryCapacityPercent
@@ -390,19 +390,19 @@ namespace Lorlara.PowerAssist.MonitoringService.ClientNotification
             // runtime in whole minutes minus the configured minutes to keep. For example, 1500
             // seconds with a threshold of 10 gives 25 - 10 = 15. A unit with no runtime yields
             // null, which Max skips, and the largest value across units is kept.
-            int? minRemainingMinutes = upsDataCollection.UpsMonitoringContexts.Select(u => u.CurrentDeviceInformation).Where(u => u.Status.IsAcPresent != true)
+            int? maxRemainingMinutes = upsDataCollection.UpsMonitoringContexts.Select(u => u.CurrentDeviceInformation).Where(u => u.Status.IsAcPresent != true)
                                                         .Select(d => d.Status.RunTimeToEmptyInSeconds / 60 - configuration.Shutdown.BatteryTimeRemainingMinutes).Max();
 
-            // minRemainingMinutes contains the maximum number of minutes that can be remaining before a shutdown occurs.
+            // maxRemainingMinutes contains the maximum number of minutes that can be remaining before a shutdown occurs.
 
-            if (!minRemainingMinutes.HasValue || !(minRemainingMinutes.Value > 0))
+            if (!maxRemainingMinutes.HasValue || !(maxRemainingMinutes.Value > 0))
             {
                 return;
             }
 
             // The countdown reuses the shutdown-timer message text but is tagged OnBatteryPower,
             // so clients see it as part of the on-battery event.
-            string message = LocalizerHelper.GetLocalizedStringNamedParms("Resources.Notification.ShutDownTimeNotify.Message", "minutes", minRemainingMinutes.Value.ToString("N0"));
+            string message = LocalizerHelper.GetLocalizedStringNamedParms("Resources.Notification.ShutDownTimeNotify.Message", "minutes", maxRemainingMinutes.Value.ToString("N0"));
 
             await EventServerBackgroundTask.PublishAsync(new MessageNotification
                                                          {

@@ -208,9 +208,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
                 .WithIndentedSequences()
                 .WithNamingConvention(CamelCaseNamingConvention.Instance)
                 .Build();
-            var yaml = serializer.Serialize(ConfigClient.Configuration.ServerConnection);
-
-            return yaml;
+            return serializer.Serialize(ConfigClient.Configuration.ServerConnection);
         }
 
         [HttpGet]
@@ -221,9 +219,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
                 .WithIndentedSequences()
                 .WithNamingConvention(CamelCaseNamingConvention.Instance)
                 .Build();
-            var yaml = serializer.Serialize(ConfigClient.Configuration.Shutdown);
-
-            return yaml;
+            return serializer.Serialize(ConfigClient.Configuration.Shutdown);
         }
 
         [HttpGet]
@@ -377,13 +373,13 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
             try
             {
                 List<string> discoveredDevices = new();
-                var ct = 0;
-                while (ct < 3)
+                var attempt = 0;
+                while (attempt < 3)
                 {
                     discoveredDevices.AddRange(await SsdpDiscoveryHelper.SearchForDevices());
                     Thread.Sleep(500);
 
-                    ct++;
+                    attempt++;
                 }
 
                 discoveredDevices = discoveredDevices.Distinct().OrderBy(s => s).ToList();
@@ -480,15 +476,13 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
         [Route("ReadingTypes")]
         public ActionResult<List<UpsReadingType>> UpsReadingTypes()
         {
-            var upsReadingTypes = ReadingTypes.List.Select(rt => new UpsReadingType
+            return ReadingTypes.List.Select(rt => new UpsReadingType
             {
                 Name = LocalizerHelper.GetLocalizedString(rt.LocalizedKey),
-                UnitOfMeasureLabel = (DataTypes)rt.DataType == DataTypes.Percent ? "%" : LocalizerHelper.GetLocalizedString(rt.UnitOfMeasureLabelKey),
+                UnitOfMeasureLabel = rt.DataType == DataTypes.Percent ? "%" : LocalizerHelper.GetLocalizedString(rt.UnitOfMeasureLabelKey),
                 Id = rt.Value,
-                IsTrendable = (DataTypes)rt.DataType == DataTypes.Numeric || (DataTypes)rt.DataType == DataTypes.Percent
+                IsTrendable = rt.DataType == DataTypes.Numeric || rt.DataType == DataTypes.Percent
             }).ToList();
-
-            return upsReadingTypes;
         }
 
         [HttpPost]
@@ -529,8 +523,8 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
         {
             try
             {
-                using var masterServerClient = global::Ups.MonitoringClient.Monitoring.WirelessServerClientPool.GetClient(request.HostName);
-                var response = await masterServerClient.UpsDeviceInformationAsync();
+                using var wirelessClient = WirelessServerClientPool.GetClient(request.HostName);
+                var response = await wirelessClient.UpsDeviceInformationAsync();
                 return response.Succeeded;
             }
             catch (Exception)
@@ -549,15 +543,13 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
                 .Where(e => endDate == null || e.Timestamp <= endDate.Value)
                 .OrderByDescending(e => e.Timestamp);
 
-            var records = linqQuery
+            return linqQuery
                 .Select(e => new EventLogItem
                 {
                     Message = e.Note,
-                    Severity = SmartEnum<EventTypes>.FromValue((int)e.EventTypeId).Name,
+                    Severity = SmartEnum<EventTypes>.FromValue(e.EventTypeId).Name,
                     TimeStamp = e.Timestamp
                 }).ToList();
-
-            return records;
         }
 
         private static List<DataLogItem> RetrieveReadings(string upsUniqueIdentifier, int? readingTypeId, int? phaseIndex, DateTime? beginDate, DateTime? endDate, PowerAssistDbContext dbContext)
@@ -579,7 +571,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
                 Reading = ParseReading(r.Value, readingTypeId, phaseIndex),
                 LatestReadingTimestamp = r.LatestReadingTimestamp,
                 InitialReadingTimestamp = r.InitialReadingTimestamp,
-                UnitType = LocalizerHelper.GetLocalizedString(SmartEnum<ReadingTypes>.FromValue((int)r.ReadingType.Id).UnitOfMeasureLabelKey),
+                UnitType = LocalizerHelper.GetLocalizedString(SmartEnum<ReadingTypes>.FromValue(r.ReadingType.Id).UnitOfMeasureLabelKey),
             }).ToList();
         }
 
@@ -594,7 +586,7 @@ namespace Lorlara.PowerAssist.MonitoringService.Controllers
             if (!phaseIndex.HasValue)
                 return value;
 
-            if (!value.Contains('/'))
+            if (!value.Contains(UpsPhaseVoltages.Delimiter))
                 return value;
 
             var voltages = value.Split(UpsPhaseVoltages.Delimiter);

@@ -35,8 +35,7 @@ public class ExceptionMiddleware
 			// Exact type checks: subclasses of these exceptions fall through to the 500 branch.
 			if (e.GetType() == typeof(PropertyValidationException))
 			{
-				var ex = (PropertyValidationException) e;
-				powerAssistError = new PowerAssistError(400, ex.ToString(), null);
+				powerAssistError = new PowerAssistError(400, e.ToString(), null);
 			}
 			else if (e.GetType() == typeof(ValidationException))
 			{
@@ -44,7 +43,7 @@ public class ExceptionMiddleware
 				// FluentValidation failures become the service's own property failure items; a
 				// null attempted value becomes an empty string and single quotes are removed from
 				// messages.
-				var pvx = new PropertyValidationException("Property Validation Failure")
+				var propertyValidationException = new PropertyValidationException("Property Validation Failure")
 				{
 					FailureItems = ex.Errors.Select(vf =>
 						new PropertyValidationFailureItem()
@@ -55,7 +54,7 @@ public class ExceptionMiddleware
 						}).ToList()
 				};
 					
-				powerAssistError = new PowerAssistError(400, pvx.Message, pvx.ToString());
+				powerAssistError = new PowerAssistError(400, propertyValidationException.Message, propertyValidationException.ToString());
 					
 			}
 			else

@@ -23,7 +23,7 @@ public class EventServerBackgroundTask : BackgroundService
 	/// <summary>
 	/// Set before a deliberate stop so the Stopped handler does not restart the server.
 	/// </summary>
-	private bool _mqttShudownInProgress;
+	private bool _mqttShutdownInProgress;
 
 	protected CancellationToken StoppingToken { get; set; }
 	
@@ -109,7 +109,7 @@ public class EventServerBackgroundTask : BackgroundService
 	/// </summary>
 	private async Task MqttServer_StoppedAsync(EventArgs arg)
 	{
-		if (!_mqttShudownInProgress)
+		if (!_mqttShutdownInProgress)
 		{
 			Serilog.Log.Warning("Mqtt server was stopped.  Attempting to restart. Subscriptions will need to be re-established");
 			_mqttServer.Dispose();
@@ -126,7 +126,7 @@ public class EventServerBackgroundTask : BackgroundService
 	private void ServiceSpecificShutdownAction()
 	{
 		// Must be set before stopping, or the Stopped handler would restart the server.
-		_mqttShudownInProgress = true;	
+		_mqttShutdownInProgress = true;	
 		_mqttServer.StopAsync().Wait(StoppingToken);
 	}
 }
