@@ -30,7 +30,7 @@ public sealed class ServiceFixture : IDisposable
         WaitUntil(() => Get<bool>("Ping"), TimeSpan.FromSeconds(60));
     }
 
-    public static string Executable => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../008_LorlaraPowerAssistMonitoringServ/bin/Debug/net10.0/Ups.MonitoringService"));
+    public static string Executable => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../Lorlara.PowerAssist.MonitoringService/bin/Debug/net10.0/Ups.MonitoringService"));
 
     public static Process StartService(string fileName, params string[] arguments)
     {
